@@ -1,0 +1,8 @@
+namespace Welredex.Infrastructure;
+
+public class Class1
+{
+    public Class1()
+    {
+    }
+}

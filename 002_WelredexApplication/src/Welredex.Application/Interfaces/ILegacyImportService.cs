@@ -1,0 +1,7 @@
+namespace Welredex.Application.Interfaces;
+
+public interface ILegacyImportService
+{
+    Task<bool> ImportFromSQLiteAsync(string filePath);
+    Task<bool> ImportFromExcelAsync(string filePath);
+}
