@@ -16,7 +16,11 @@ public static class DependencyInjection
         services.AddDbContext<WelredexDbContext>(options =>
         {
             if (isPostgres)
+            {
+                // The screens save local times (DateTime.Now): keep them as they are, as SQLite does.
+                AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
                 options.UseNpgsql(connectionString);
+            }
             else
                 options.UseSqlite(connectionString);
         }, contextLifetime: ServiceLifetime.Scoped, optionsLifetime: ServiceLifetime.Scoped);

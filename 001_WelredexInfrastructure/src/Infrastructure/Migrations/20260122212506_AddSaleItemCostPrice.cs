@@ -9,4 +9,13 @@ namespace Welredex.Infrastructure.Migrations;
 [Migration("20260122212506_AddSaleItemCostPrice")]
 public partial class AddSaleItemCostPrice : Migration
 {
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.AddColumn<decimal>(name: "CostPrice", table: "SaleItems", nullable: false, defaultValue: 0m);
+    }
+
+    protected override void Down(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.DropColumn(name: "CostPrice", table: "SaleItems");
+    }
 }

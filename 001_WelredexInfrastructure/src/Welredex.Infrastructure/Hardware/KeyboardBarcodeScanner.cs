@@ -79,7 +79,7 @@ namespace Welredex.Infrastructure.Hardware
             _timeoutTimer.Stop();
             var code = _buffer.ToString();
             _buffer.Clear();
-            if (!string.IsNullOrEmpty(code))
+            if (code.Length > 2) // Minimum barcode length, as on Enter
             {
                 BarcodeScanned?.Invoke(code);
             }

@@ -1,0 +1,6 @@
+namespace Welredex.Domain.Entities;
+
+public abstract class BaseEntity
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+}

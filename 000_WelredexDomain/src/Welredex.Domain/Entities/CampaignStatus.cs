@@ -1,0 +1,8 @@
+namespace Welredex.Domain.Entities;
+
+public enum CampaignStatus
+{
+    Pending,
+    Processing,
+    Completed
+}

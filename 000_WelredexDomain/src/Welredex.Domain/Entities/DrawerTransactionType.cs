@@ -1,0 +1,10 @@
+namespace Welredex.Domain.Entities;
+
+public enum DrawerTransactionType
+{
+    Opening,
+    Sale,
+    CashIn,
+    CashOut,
+    ExpensePayment
+}

@@ -1,0 +1,7 @@
+namespace Welredex.Domain.Entities;
+
+public enum PromotionType
+{
+    Percentage,
+    BuyXGetY
+}

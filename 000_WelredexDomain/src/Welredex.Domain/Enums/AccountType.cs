@@ -1,0 +1,10 @@
+namespace Welredex.Domain.Enums;
+
+public enum AccountType
+{
+    Asset,
+    Liability,
+    Equity,
+    Revenue,
+    Expense
+}

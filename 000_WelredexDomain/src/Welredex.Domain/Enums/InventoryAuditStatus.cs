@@ -1,0 +1,7 @@
+namespace Welredex.Domain.Enums;
+
+public enum InventoryAuditStatus
+{
+    Draft,
+    Completed
+}

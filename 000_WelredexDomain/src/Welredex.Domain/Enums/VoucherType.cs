@@ -1,0 +1,7 @@
+namespace Welredex.Domain.Enums;
+
+public enum VoucherType
+{
+    Receipt,
+    Payment
+}

@@ -1,0 +1,90 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
+using Welredex.Domain.Interfaces;
+using Welredex.Infrastructure.Persistence;
+
+namespace Welredex.Infrastructure.Repositories;
+
+public class UnitOfWork : IUnitOfWork, IDisposable
+{
+    private readonly WelredexDbContext _context;
+    private readonly Dictionary<Type, object> _repositories = new();
+    private readonly List<object> _savedInTransaction = new();
+    private IDbContextTransaction? _transaction;
+
+    public UnitOfWork(WelredexDbContext context)
+    {
+        _context = context;
+    }
+
+    public IRepository<T> Repository<T>() where T : class
+    {
+        lock (_repositories)
+        {
+            if (!_repositories.TryGetValue(typeof(T), out var repository))
+                _repositories[typeof(T)] = repository = new Repository<T>(_context);
+            return (IRepository<T>)repository;
+        }
+    }
+
+    public Task<int> SaveChangesAsync() => _context.RunAsync(async () =>
+    {
+        var pending = _context.ChangeTracker.Entries()
+            .Where(e => e.State != EntityState.Unchanged).Select(e => e.Entity).ToList();
+        try
+        {
+            var count = await _context.SaveChangesAsync().ConfigureAwait(false);
+            if (_transaction != null) _savedInTransaction.AddRange(pending);
+            return count;
+        }
+        catch
+        {
+            // A failed save must not stay pending for the next screen's save.
+            if (_transaction == null) await DiscardChangesAsync().ConfigureAwait(false);
+            throw;
+        }
+    });
+
+    public Task BeginTransactionAsync() => _context.RunAsync(async () =>
+        _transaction ??= await _context.Database.BeginTransactionAsync().ConfigureAwait(false));
+
+    public Task CommitTransactionAsync() => _context.RunAsync(async () =>
+    {
+        if (_transaction != null)
+        {
+            await _transaction.CommitAsync().ConfigureAwait(false);
+            await _transaction.DisposeAsync().ConfigureAwait(false);
+            _transaction = null;
+        }
+        _savedInTransaction.Clear();
+        return true;
+    });
+
+    public Task RollbackTransactionAsync() => _context.RunAsync(async () =>
+    {
+        if (_transaction != null)
+        {
+            await _transaction.RollbackAsync().ConfigureAwait(false);
+            await _transaction.DisposeAsync().ConfigureAwait(false);
+            _transaction = null;
+        }
+        await DiscardChangesAsync().ConfigureAwait(false);
+        return true;
+    });
+
+    // Brings what the context tracks back to what the database holds: new entities are let go,
+    // changed or removed ones and those saved in a rolled-back transaction are read again.
+    private async Task DiscardChangesAsync()
+    {
+        var entries = _context.ChangeTracker.Entries()
+            .Where(e => e.State != EntityState.Unchanged || _savedInTransaction.Contains(e.Entity)).ToList();
+        _savedInTransaction.Clear();
+        foreach (var entry in entries)
+        {
+            if (entry.State == EntityState.Added) entry.State = EntityState.Detached;
+            else await entry.ReloadAsync().ConfigureAwait(false);
+        }
+    }
+
+    public void Dispose() => _transaction?.Dispose();
+}

@@ -1,0 +1,78 @@
+using Welredex.Domain.Entities;
+using Welredex.Domain.Interfaces;
+using Welredex.Infrastructure.Persistence;
+
+namespace Welredex.Tests;
+
+public class PersistenceTests
+{
+    [Fact]
+    public async Task Seeding_twice_duplicates_nothing()
+    {
+        await using var app = await TestApp.StartAsync();
+        await DbInitializer.InitializeAsync(app.Services);
+
+        Assert.Equal(new[] { "Accountant", "Admin", "Cashier" }, (await app.UnitOfWork.Repository<Role>().GetAllAsync()).Select(r => r.Name).Order());
+        Assert.Single(await app.UnitOfWork.Repository<User>().GetAllAsync());
+        var accounts = (await app.UnitOfWork.Repository<Account>().GetAllAsync()).ToList();
+        Assert.Equal(accounts.Count, accounts.Select(a => a.Code).Distinct().Count());
+        Assert.False(accounts.Single(a => a.Code == "1000").IsGroup);
+    }
+}
+
+[Collection("PostgreSQL")]
+public class PostgresTests
+{
+    [Fact]
+    public async Task Seeding_many_loads_at_once_and_local_dates_work_on_the_server()
+    {
+        await using var app = await TestApp.StartAsync(postgres: true);
+        var unitOfWork = app.UnitOfWork;
+
+        var admin = await app.AdminAsync();
+        Assert.Equal("Admin", (await unitOfWork.Repository<UserRole>().FindWithIncludesAsync(r => r.UserId == admin.Id, "Role")).Single().Role!.Name);
+
+        // Every screen loads at once through the one unit of work.
+        var loads = Enumerable.Range(0, 30).Select(i => (i % 3) switch
+        {
+            0 => (Task)unitOfWork.Repository<Account>().GetAllAsync(),
+            1 => unitOfWork.Repository<User>().GetWithIncludesAsync("UserRoles", "UserRoles.Role"),
+            _ => unitOfWork.Repository<Product>().FindAsync(p => p.IsPinned)
+        });
+        await Task.WhenAll(loads);
+
+        var expense = new Expense { Description = "كهرباء", Amount = 50, Category = "General", Date = DateTime.Now };
+        var purchaseDate = DateTime.Now;
+        await unitOfWork.Repository<Expense>().AddAsync(expense);
+        await unitOfWork.SaveChangesAsync();
+        var saved = (await unitOfWork.Repository<Expense>().FindAsync(e => e.Date <= purchaseDate.AddMinutes(1))).Single();
+        Assert.Equal(expense.Date, saved.Date, TimeSpan.FromMilliseconds(1));
+    }
+
+    [Fact]
+    public async Task A_synchronous_wait_on_a_query_from_a_ui_thread_does_not_hang()
+    {
+        await using var app = await TestApp.StartAsync(postgres: true);
+        var repository = app.UnitOfWork.Repository<Product>();
+        var busy = Task.WhenAll(Enumerable.Range(0, 10).Select(_ => app.UnitOfWork.Repository<Account>().GetAllAsync()));
+
+        // A thread whose synchronization context never runs what is posted to it, as a blocked UI thread.
+        var waited = false;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            var task = repository.FindAsync(p => p.Barcode == "123");
+            waited = task.Wait(TimeSpan.FromSeconds(20)) && !task.Result.Any();
+        });
+        thread.Start();
+        thread.Join();
+
+        await busy;
+        Assert.True(waited);
+    }
+
+    private sealed class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+}
