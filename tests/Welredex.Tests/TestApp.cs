@@ -58,6 +58,32 @@ public sealed class TestApp : IAsyncDisposable
         return product;
     }
 
+    /// <summary>A sale as the POS builds it: cash paid now, the rest owed by the customer.</summary>
+    public static Sale SaleOf(Guid userId, Product product, decimal quantity, decimal paid, Customer? customer = null, DateTime? date = null)
+    {
+        var total = quantity * product.Price;
+        var sale = new Sale
+        {
+            InvoiceNumber = $"INV-{Guid.NewGuid():N}",
+            SaleDate = date ?? DateTime.UtcNow,
+            TotalAmount = total,
+            FinalAmount = total,
+            CustomerId = customer?.Id,
+            UserId = userId,
+            Items = { new SaleItem { ProductId = product.Id, Quantity = quantity, UnitPrice = product.Price, CostPrice = product.CostPrice, Total = total } }
+        };
+        if (paid > 0) sale.Payments.Add(new Payment { Amount = paid, Method = PaymentMethod.Cash });
+        if (total > paid) sale.Payments.Add(new Payment { Amount = total - paid, Method = PaymentMethod.Debt });
+        return sale;
+    }
+
+    public async Task<T> AddAsync<T>(T entity) where T : class
+    {
+        await UnitOfWork.Repository<T>().AddAsync(entity);
+        await UnitOfWork.SaveChangesAsync();
+        return entity;
+    }
+
     public async Task<decimal> StockOfAsync(Guid productId) =>
         (await UnitOfWork.Repository<Product>().GetByIdAsync(productId))!.StockQuantity;
 

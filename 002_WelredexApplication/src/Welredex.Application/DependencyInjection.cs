@@ -12,6 +12,15 @@ public static class DependencyInjection
         services.AddScoped<IdentityService>();
         services.AddScoped<InventoryService>();
         services.AddScoped<StocktakingService>();
+        services.AddScoped<SaleService>();
+        services.AddScoped<PurchaseService>();
+        services.AddScoped<ExpenseService>();
+        services.AddScoped<DrawerService>();
+        services.AddScoped<ChequeService>();
+        services.AddScoped<AccountingService>();
+        services.AddScoped<AuditService>();
+        services.AddScoped<ReportsService>();
+        services.AddScoped<SalesAiService>();
         services.AddScoped<PromotionService>();
         services.AddScoped<LicensingService>();
         services.AddHttpClient<IIntegrationService, WooCommerceService>();
