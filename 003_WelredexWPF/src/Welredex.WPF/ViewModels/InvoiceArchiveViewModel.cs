@@ -3,7 +3,6 @@ using System.Windows;
 using Welredex.Application.Services;
 using Welredex.Domain.Entities;
 using Welredex.Domain.Interfaces;
-using Welredex.WPF.Models.Printing;
 using Welredex.WPF.Services;
 using Welredex.WPF.Views;
 using Microsoft.Extensions.DependencyInjection;

@@ -258,7 +258,7 @@ public class ProductsViewModel : ViewModelBase
         try
         {
             // Fetch all products with their batches
-            var products = await _unitOfWork.Repository<Product>().GetWithIncludesAsync("Batches");
+            var products = await _unitOfWork.Repository<Product>().GetWithIncludesAsync("Batches", "Components", "Components.ComponentProduct");
             _allProducts = products.ToList();
             FilterProducts();
         }

@@ -79,7 +79,7 @@ namespace Welredex.WPF.ViewModels
         {
             try
             {
-                var list = await _unitOfWork.Repository<Purchase>().FindWithIncludesAsync(p => true, new[] { "Supplier" });
+                var list = await _unitOfWork.Repository<Purchase>().FindWithIncludesAsync(p => true, new[] { "Supplier", "Items", "Items.Product" });
                 
                 if (!string.IsNullOrWhiteSpace(SearchText))
                 {

@@ -223,6 +223,7 @@ public class PosViewModel : ViewModelBase
                     }
                     cart.CalculateTotals();
                 }
+                NotifyCartProperties();
             }
         };
 
@@ -333,6 +334,7 @@ public class PosViewModel : ViewModelBase
                 {
                     item.Quantity--;
                     CurrentCart!.CalculateTotals();
+                    NotifyCartProperties();
                 }
                 else
                 {
