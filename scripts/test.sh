@@ -18,4 +18,6 @@ if ! pg_isready -h localhost -q 2>/dev/null; then
     runuser -u postgres -- psql -q -c "ALTER USER postgres PASSWORD 'postgres'"
 fi
 
-dotnet test Welredex.sln "$@"
+# dotnet test leaves the WPF client out of its build: build the whole solution first.
+dotnet build Welredex.sln
+dotnet test Welredex.sln --no-build "$@"
