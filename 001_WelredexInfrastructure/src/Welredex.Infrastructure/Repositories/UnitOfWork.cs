@@ -9,7 +9,7 @@ public class UnitOfWork : IUnitOfWork, IDisposable
 {
     private readonly WelredexDbContext _context;
     private readonly Dictionary<Type, object> _repositories = new();
-    private readonly List<object> _savedInTransaction = new();
+    private readonly HashSet<object> _savedInTransaction = new(ReferenceEqualityComparer.Instance);
     private IDbContextTransaction? _transaction;
 
     public UnitOfWork(WelredexDbContext context)
@@ -29,12 +29,13 @@ public class UnitOfWork : IUnitOfWork, IDisposable
 
     public Task<int> SaveChangesAsync() => _context.RunAsync(async () =>
     {
-        var pending = _context.ChangeTracker.Entries()
+        // Inside a transaction, what is saved is remembered so that a rollback can read it again.
+        var pending = _transaction == null ? null : _context.ChangeTracker.Entries()
             .Where(e => e.State != EntityState.Unchanged).Select(e => e.Entity).ToList();
         try
         {
             var count = await _context.SaveChangesAsync().ConfigureAwait(false);
-            if (_transaction != null) _savedInTransaction.AddRange(pending);
+            if (pending != null) _savedInTransaction.UnionWith(pending);
             return count;
         }
         catch

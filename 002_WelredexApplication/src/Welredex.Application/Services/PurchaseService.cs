@@ -14,30 +14,20 @@ public class PurchaseService
         _inventoryService = inventoryService;
     }
 
-    public async Task ProcessPurchaseAsync(Purchase purchase)
+    public Task ProcessPurchaseAsync(Purchase purchase) => _unitOfWork.InTransactionAsync(async () =>
     {
-        await _unitOfWork.BeginTransactionAsync();
-        try
-        {
-            await _unitOfWork.Repository<Purchase>().AddAsync(purchase);
-            foreach (var item in purchase.Items)
-                await _inventoryService.AddStockAsync(item.ProductId, item.Quantity, InventoryTransactionType.Purchase, purchase.UserId, purchase.SupplierId, purchase.ReferenceNumber);
+        await _unitOfWork.Repository<Purchase>().AddAsync(purchase);
+        foreach (var item in purchase.Items)
+            await _inventoryService.AddStockAsync(item.ProductId, item.Quantity, InventoryTransactionType.Purchase, purchase.UserId, purchase.SupplierId, purchase.ReferenceNumber);
 
-            var unpaid = purchase.TotalAmount - purchase.PaidAmount;
-            if (unpaid > 0)
-            {
-                var supplier = await _unitOfWork.Repository<Supplier>().GetByIdAsync(purchase.SupplierId)
-                    ?? throw new Exception("المورد غير موجود");
-                supplier.Balance += unpaid;
-            }
-
-            await _unitOfWork.SaveChangesAsync();
-            await _unitOfWork.CommitTransactionAsync();
-        }
-        catch
+        var unpaid = purchase.TotalAmount - purchase.PaidAmount;
+        if (unpaid > 0)
         {
-            await _unitOfWork.RollbackTransactionAsync();
-            throw;
+            var supplier = await _unitOfWork.Repository<Supplier>().GetByIdAsync(purchase.SupplierId)
+                ?? throw new Exception("المورد غير موجود");
+            supplier.Balance += unpaid;
         }
-    }
+
+        await _unitOfWork.SaveChangesAsync();
+    });
 }

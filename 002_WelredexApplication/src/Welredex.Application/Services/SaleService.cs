@@ -16,73 +16,44 @@ public class SaleService
         _drawerService = drawerService;
     }
 
-    public async Task ProcessSaleAsync(Sale sale)
+    public Task ProcessSaleAsync(Sale sale) => _unitOfWork.InTransactionAsync(async () =>
     {
-        await _unitOfWork.BeginTransactionAsync();
-        try
-        {
-            foreach (var item in sale.Items)
-                await _inventoryService.ReduceStockAsync(item.ProductId, item.Quantity, InventoryTransactionType.Sale, sale.UserId, sale.InvoiceNumber);
+        foreach (var item in sale.Items)
+            await _inventoryService.ReduceStockAsync(item.ProductId, item.Quantity, InventoryTransactionType.Sale, sale.UserId, sale.InvoiceNumber);
 
-            await _unitOfWork.Repository<Sale>().AddAsync(sale);
+        await _unitOfWork.Repository<Sale>().AddAsync(sale);
 
-            var debt = sale.Payments.Where(p => p.Method == PaymentMethod.Debt).Sum(p => p.Amount);
-            if (debt > 0 && sale.CustomerId.HasValue)
-            {
-                var customer = await _unitOfWork.Repository<Customer>().GetByIdAsync(sale.CustomerId.Value);
-                if (customer != null) customer.CurrentDebt += debt;
-            }
+        await AddCustomerDebtAsync(sale, 1);
 
-            var cash = sale.Payments.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount);
-            var session = cash > 0 ? await _drawerService.GetActiveSessionAsync(sale.UserId) : null;
-            if (session != null)
-                await _drawerService.RecordTransactionAsync(session.Id, cash, DrawerTransactionType.Sale, $"فاتورة مبيعات #{sale.InvoiceNumber}");
+        var cash = sale.Payments.Where(p => p.Method == PaymentMethod.Cash).Sum(p => p.Amount);
+        var session = cash > 0 ? await _drawerService.GetActiveSessionAsync(sale.UserId) : null;
+        if (session != null)
+            await _drawerService.RecordTransactionAsync(session.Id, cash, DrawerTransactionType.Sale, $"فاتورة مبيعات #{sale.InvoiceNumber}");
 
-            await _unitOfWork.SaveChangesAsync();
-            await _unitOfWork.CommitTransactionAsync();
-        }
-        catch
-        {
-            await _unitOfWork.RollbackTransactionAsync();
-            throw;
-        }
-    }
+        await _unitOfWork.SaveChangesAsync();
+    });
 
     public async Task VoidSaleAsync(Guid saleId, Guid userId, string reason)
     {
         var sale = await GetSaleAsync(saleId);
         if (sale.IsVoided) throw new Exception("هذه الفاتورة ملغاة بالفعل");
 
-        await _unitOfWork.BeginTransactionAsync();
-        try
+        await _unitOfWork.InTransactionAsync(async () =>
         {
             foreach (var item in sale.Items.Where(i => i.Quantity > i.ReturnedQuantity))
                 await _inventoryService.AddStockAsync(item.ProductId, item.Quantity - item.ReturnedQuantity, InventoryTransactionType.Return, userId, null, $"إلغاء #{sale.InvoiceNumber}: {reason}");
 
             sale.IsVoided = true;
-            var debt = sale.Payments.Where(p => p.Method == PaymentMethod.Debt).Sum(p => p.Amount);
-            if (debt > 0 && sale.CustomerId.HasValue)
-            {
-                var customer = await _unitOfWork.Repository<Customer>().GetByIdAsync(sale.CustomerId.Value);
-                if (customer != null) customer.CurrentDebt -= debt;
-            }
-
+            await AddCustomerDebtAsync(sale, -1);
             await _unitOfWork.SaveChangesAsync();
-            await _unitOfWork.CommitTransactionAsync();
-        }
-        catch
-        {
-            await _unitOfWork.RollbackTransactionAsync();
-            throw;
-        }
+        });
     }
 
     public async Task ReturnSaleAsync(SaleReturn saleReturn)
     {
         var sale = await GetSaleAsync(saleReturn.SaleId);
 
-        await _unitOfWork.BeginTransactionAsync();
-        try
+        await _unitOfWork.InTransactionAsync(async () =>
         {
             foreach (var returned in saleReturn.Items)
             {
@@ -118,13 +89,16 @@ public class SaleService
             });
 
             await _unitOfWork.SaveChangesAsync();
-            await _unitOfWork.CommitTransactionAsync();
-        }
-        catch
-        {
-            await _unitOfWork.RollbackTransactionAsync();
-            throw;
-        }
+        });
+    }
+
+    // The debt part of a sale moves the customer's debt: +1 when sold, -1 when voided.
+    private async Task AddCustomerDebtAsync(Sale sale, int sign)
+    {
+        var debt = sale.Payments.Where(p => p.Method == PaymentMethod.Debt).Sum(p => p.Amount);
+        if (debt <= 0 || !sale.CustomerId.HasValue) return;
+        var customer = await _unitOfWork.Repository<Customer>().GetByIdAsync(sale.CustomerId.Value);
+        if (customer != null) customer.CurrentDebt += sign * debt;
     }
 
     private async Task<Sale> GetSaleAsync(Guid saleId) =>
