@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Welredex.Application.Services;
 using Welredex.Domain.Entities;
+using Welredex.Domain.Enums;
 using Welredex.Domain.Interfaces;
 
 namespace Welredex.Tests;
@@ -25,6 +26,23 @@ public class SaleTests
         Assert.Equal((-3m, InventoryTransactionType.Sale, sale.InvoiceNumber), (stockOut.Quantity, stockOut.Type, stockOut.Reference));
         var drawer = await app.Get<DrawerService>().GetTransactionsAsync(session.Id);
         Assert.Equal(15, drawer.Single(t => t.Type == DrawerTransactionType.Sale).Amount);
+    }
+
+    [Fact]
+    public async Task A_service_sold_with_a_stocked_product_moves_only_the_stocked_products_stock()
+    {
+        await using var app = await TestApp.StartAsync();
+        var admin = await app.AdminAsync();
+        var stocked = await app.AddProductAsync("صابون", 10, price: 5);
+        var service = await app.AddAsync(new Product { NameAr = "توصيل", Type = ProductType.Service });
+        var sale = TestApp.SaleOf(admin.Id, stocked, 2, paid: 25);
+        sale.Items.Add(new SaleItem { ProductId = service.Id, Quantity = 1, UnitPrice = 15, Total = 15 });
+
+        await app.Get<SaleService>().ProcessSaleAsync(sale);
+
+        Assert.Equal((8m, 0m), (await app.StockOfAsync(stocked.Id), await app.StockOfAsync(service.Id)));
+        Assert.Equal(stocked.Id, (await app.UnitOfWork.Repository<InventoryTransaction>().GetAllAsync()).Single().ProductId);
+        Assert.Equal(2, (await app.UnitOfWork.Repository<SaleItem>().FindAsync(i => i.SaleId == sale.Id)).Count());
     }
 
     [Fact]

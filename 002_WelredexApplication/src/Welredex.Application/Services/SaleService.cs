@@ -1,4 +1,5 @@
 using Welredex.Domain.Entities;
+using Welredex.Domain.Enums;
 using Welredex.Domain.Interfaces;
 
 namespace Welredex.Application.Services;
@@ -19,7 +20,8 @@ public class SaleService
     public Task ProcessSaleAsync(Sale sale) => _unitOfWork.InTransactionAsync(async () =>
     {
         foreach (var item in sale.Items)
-            await _inventoryService.ReduceStockAsync(item.ProductId, item.Quantity, InventoryTransactionType.Sale, sale.UserId, sale.InvoiceNumber);
+            if (!await IsServiceAsync(item.ProductId))
+                await _inventoryService.ReduceStockAsync(item.ProductId, item.Quantity, InventoryTransactionType.Sale, sale.UserId, sale.InvoiceNumber);
 
         await _unitOfWork.Repository<Sale>().AddAsync(sale);
 
@@ -41,7 +43,8 @@ public class SaleService
         await _unitOfWork.InTransactionAsync(async () =>
         {
             foreach (var item in sale.Items.Where(i => i.Quantity > i.ReturnedQuantity))
-                await _inventoryService.AddStockAsync(item.ProductId, item.Quantity - item.ReturnedQuantity, InventoryTransactionType.Return, userId, null, $"إلغاء #{sale.InvoiceNumber}: {reason}");
+                if (!await IsServiceAsync(item.ProductId))
+                    await _inventoryService.AddStockAsync(item.ProductId, item.Quantity - item.ReturnedQuantity, InventoryTransactionType.Return, userId, null, $"إلغاء #{sale.InvoiceNumber}: {reason}");
 
             sale.IsVoided = true;
             await AddCustomerDebtAsync(sale, -1);
@@ -62,7 +65,8 @@ public class SaleService
                     throw new Exception($"الكمية المرتجعة أكبر من المتبقي من {item.Product?.NameAr}");
 
                 item.ReturnedQuantity += returned.Quantity;
-                await _inventoryService.AddStockAsync(returned.ProductId, returned.Quantity, InventoryTransactionType.Return, saleReturn.UserId, null, saleReturn.ReturnNumber);
+                if (!await IsServiceAsync(returned.ProductId))
+                    await _inventoryService.AddStockAsync(returned.ProductId, returned.Quantity, InventoryTransactionType.Return, saleReturn.UserId, null, saleReturn.ReturnNumber);
             }
 
             await _unitOfWork.Repository<SaleReturn>().AddAsync(saleReturn);
@@ -100,6 +104,10 @@ public class SaleService
         var customer = await _unitOfWork.Repository<Customer>().GetByIdAsync(sale.CustomerId.Value);
         if (customer != null) customer.CurrentDebt += sign * debt;
     }
+
+    // A service has no stock: its sale, void and return move none.
+    private async Task<bool> IsServiceAsync(Guid productId) =>
+        (await _unitOfWork.Repository<Product>().GetByIdAsync(productId))?.Type == ProductType.Service;
 
     private async Task<Sale> GetSaleAsync(Guid saleId) =>
         (await _unitOfWork.Repository<Sale>().FindWithIncludesAsync(s => s.Id == saleId, "Items", "Items.Product", "Payments")).FirstOrDefault()

@@ -18,6 +18,7 @@ public class PosViewModel : ViewModelBase
     private readonly SettingsService _settingsService;
     private readonly PrintService _printService;
     private readonly SystemSettings _systemSettings;
+    private readonly IdentityService _identityService;
     private string _searchText = string.Empty;
     private CategoryViewModel? _selectedCategory;
     private PosCartViewModel? _currentCart;
@@ -195,7 +196,8 @@ public class PosViewModel : ViewModelBase
         IBarcodeScanner barcodeScanner,
         SettingsService settingsService,
         PrintService printService,
-        SystemSettings systemSettings)
+        SystemSettings systemSettings,
+        IdentityService identityService)
     {
         _unitOfWork = unitOfWork;
         _saleService = saleService;
@@ -203,6 +205,7 @@ public class PosViewModel : ViewModelBase
         _settingsService = settingsService;
         _printService = printService;
         _systemSettings = systemSettings;
+        _identityService = identityService;
 
         _currentCart = new PosCartViewModel { CartName = "سلة 1", IsSelected = true };
         _carts.Add(_currentCart);
@@ -597,7 +600,7 @@ public class PosViewModel : ViewModelBase
             if (!CurrentCart!.CartItems.Any()) return;
 
             var invoiceNumber = $"INV-{DateTime.Now.Ticks / 10000}";
-            var user = (await _unitOfWork.Repository<User>().GetAllAsync()).FirstOrDefault();
+            var user = _identityService.CurrentUser;
             if (user == null) throw new Exception("يجب وجود مستخدم محمل في النظام");
 
             var cart = CurrentCart!;
