@@ -1,4 +1,6 @@
+using Microsoft.Extensions.DependencyInjection;
 using Welredex.Domain.Entities;
+using Welredex.Domain.Enums;
 using Welredex.Domain.Interfaces;
 using Welredex.Infrastructure.Persistence;
 
@@ -17,6 +19,29 @@ public class PersistenceTests
         var accounts = (await app.UnitOfWork.Repository<Account>().GetAllAsync()).ToList();
         Assert.Equal(accounts.Count, accounts.Select(a => a.Code).Distinct().Count());
         Assert.False(accounts.Single(a => a.Code == "1000").IsGroup);
+    }
+
+    [Fact]
+    public async Task A_refused_delete_of_a_kit_component_leaves_the_next_save_working_and_the_product_in_place()
+    {
+        await using var app = await TestApp.StartAsync();
+        var part = await app.AddProductAsync("كوب", 5);
+        var kit = await app.AddAsync(new Product { NameAr = "طقم", Type = ProductType.Kit, Components = { new ProductComponent { ComponentProductId = part.Id, Quantity = 2 } } });
+
+        // As the products screen deletes: Remove and save in one try.
+        await Assert.ThrowsAnyAsync<Exception>(async () =>
+        {
+            app.UnitOfWork.Repository<Product>().Remove(part);
+            await app.UnitOfWork.SaveChangesAsync();
+        });
+        await app.AddAsync(new Category { NameAr = "أدوات" });
+        await app.UnitOfWork.SaveChangesAsync();
+
+        using var scope = app.Services.CreateScope();
+        var database = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+        Assert.Single(await database.Repository<Category>().GetAllAsync());
+        Assert.Equal(part.Id, (await database.Repository<ProductComponent>().FindAsync(c => c.MainProductId == kit.Id)).Single().ComponentProductId);
+        Assert.Equal(5, (await database.Repository<Product>().GetByIdAsync(part.Id))!.StockQuantity);
     }
 }
 

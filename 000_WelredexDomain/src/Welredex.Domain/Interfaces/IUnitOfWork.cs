@@ -7,4 +7,6 @@ public interface IUnitOfWork
     Task BeginTransactionAsync();
     Task CommitTransactionAsync();
     Task RollbackTransactionAsync();
+    /// <summary>Brings what was changed and not saved back to what the database holds.</summary>
+    Task DiscardChangesAsync();
 }

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Welredex.Domain.Entities;
 
 namespace Welredex.Infrastructure.Persistence;
@@ -10,6 +11,8 @@ public class WelredexDbContext : DbContext
 
     public WelredexDbContext(DbContextOptions<WelredexDbContext> options) : base(options)
     {
+        // A refused delete fails in SaveChanges, which discards a failed save, not in Remove.
+        ChangeTracker.CascadeDeleteTiming = CascadeTiming.OnSaveChanges;
     }
 
     public DbSet<Product> Products => Set<Product>();

@@ -41,7 +41,7 @@ public class UnitOfWork : IUnitOfWork, IDisposable
         catch
         {
             // A failed save must not stay pending for the next screen's save.
-            if (_transaction == null) await DiscardChangesAsync().ConfigureAwait(false);
+            if (_transaction == null) await ReloadChangedAsync().ConfigureAwait(false);
             throw;
         }
     });
@@ -69,13 +69,19 @@ public class UnitOfWork : IUnitOfWork, IDisposable
             await _transaction.DisposeAsync().ConfigureAwait(false);
             _transaction = null;
         }
-        await DiscardChangesAsync().ConfigureAwait(false);
+        await ReloadChangedAsync().ConfigureAwait(false);
+        return true;
+    });
+
+    public Task DiscardChangesAsync() => _context.RunAsync(async () =>
+    {
+        await ReloadChangedAsync().ConfigureAwait(false);
         return true;
     });
 
     // Brings what the context tracks back to what the database holds: new entities are let go,
     // changed or removed ones and those saved in a rolled-back transaction are read again.
-    private async Task DiscardChangesAsync()
+    private async Task ReloadChangedAsync()
     {
         var entries = _context.ChangeTracker.Entries()
             .Where(e => e.State != EntityState.Unchanged || _savedInTransaction.Contains(e.Entity)).ToList();

@@ -112,6 +112,7 @@ public class CustomersViewModel : ViewModelBase
             await _unitOfWork.SaveChangesAsync();
             await LoadCustomersAsync();
         }
+        else await _unitOfWork.DiscardChangesAsync();
     }
 
     private async Task DeleteCustomer()

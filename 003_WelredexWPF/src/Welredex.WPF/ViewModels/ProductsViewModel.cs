@@ -120,6 +120,7 @@ public class ProductsViewModel : ViewModelBase
                     }
                     else
                     {
+                        await _unitOfWork.DiscardChangesAsync();
                         await LoadProductsAsync(); // إعادة تحميل لإغلاق محرر الجدول إن وجد
                     }
                 }

@@ -98,7 +98,7 @@ namespace Welredex.WPF.ViewModels
                     await LoadCategoriesAsync();
                     NotifyPosRefresh();
                 }
-                else { await LoadCategoriesAsync(); }
+                else { await _unitOfWork.DiscardChangesAsync(); await LoadCategoriesAsync(); }
             }
             catch (Exception ex) { System.Windows.MessageBox.Show("خطأ في تعديل الصنف: " + GetErrorMessage(ex), "خطأ"); }
         }
