@@ -47,7 +47,7 @@ public partial class App : System.Windows.Application
             services.AddSingleton<SystemSettings>();
             services.AddSingleton<LocalizationService>();
             services.AddSingleton<PrintService>();
-            services.AddSingleton(sp => new BackupService(sp.GetRequiredService<SettingsService>(), databasePath));
+            services.AddSingleton(sp => new BackupService(sp.GetRequiredService<SettingsService>(), databasePath, usePostgres, connectionString));
             services.AddTransient<DashboardViewModel>();
             services.AddTransient<PosViewModel>();
             services.AddTransient<ProductsViewModel>();

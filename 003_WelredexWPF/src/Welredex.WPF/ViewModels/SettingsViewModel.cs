@@ -118,13 +118,16 @@ public class SettingsViewModel : ViewModelBase
         SaveCommand = new RelayCommand(async o => await SaveSettings(), _ => true);
         SelectBackupPathCommand = new RelayCommand(o => SelectBackupPath(), _ => true);
         ManualBackupCommand = new RelayCommand(async o => {
-            await _backupService.PerformBackupAsync();
+            try { await _backupService.PerformBackupAsync(); }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "خطأ"); return; }
             MessageBox.Show("تم إنشاء نسخة احتياطية بنجاح", "نجاح");
         }, _ => true);
 
         RestoreBackupCommand = new RelayCommand(o => {
-            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Database Files (*.db)|*.db|All Files (*.*)|*.*", Title = "اختر ملف النسخة الاحتياطية" };
-            if (dialog.ShowDialog() == true) _backupService.RestoreBackup(dialog.FileName);
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Backup Files (*.db, *.dump)|*.db;*.dump|All Files (*.*)|*.*", Title = "اختر ملف النسخة الاحتياطية" };
+            if (dialog.ShowDialog() == true)
+                try { _backupService.RestoreBackup(dialog.FileName); }
+                catch (Exception ex) { MessageBox.Show(ex.Message, "خطأ"); }
         }, _ => true);
 
         LoadSettings();
