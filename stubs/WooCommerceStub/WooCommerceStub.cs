@@ -157,18 +157,10 @@ public sealed class WooCommerceStub : IAsyncDisposable
                     _products[_nextId++] = created;
                     return (201, created);
             }
-            if (id is null) return Error(404, "rest_no_route", "No route was found matching the URL and request method.");
+            if (method != "PUT" || id is null) return Error(404, "rest_no_route", "No route was found matching the URL and request method.");
             if (!_products.TryGetValue(id.Value, out var product))
                 return Error(404, "woocommerce_rest_product_invalid_id", "Invalid ID.");
-            switch (method)
-            {
-                case "GET":
-                    return (200, product);
-                case "PUT" or "POST" or "PATCH":
-                    return (200, _products[product.Id] = Apply(product, body));
-                default:
-                    return Error(404, "rest_no_route", "No route was found matching the URL and request method.");
-            }
+            return (200, _products[product.Id] = Apply(product, body));
         }
     }
 
