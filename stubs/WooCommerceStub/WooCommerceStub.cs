@@ -103,7 +103,7 @@ public sealed class WooCommerceStub : IAsyncDisposable
             answer = path == "/messages/chat" && method == "POST" ? ReceiveMessage(body)
                 : !path.StartsWith(StorePath) ? Error(404, "rest_no_route", "No route was found matching the URL and request method.")
                 : !Authorized(request) ? Error(401, "woocommerce_rest_authentication_error", "Consumer key or secret is invalid.")
-                : AnswerStore(method, path[StorePath.Length..].TrimEnd('/'), request.QueryString["per_page"], body);
+                : AnswerStore(method, path[StorePath.Length..].TrimEnd('/'), request.QueryString["per_page"], request.QueryString["page"], body);
         }
         catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException)
         {
@@ -137,7 +137,7 @@ public sealed class WooCommerceStub : IAsyncDisposable
         catch (FormatException) { return false; }
     }
 
-    private (int, object) AnswerStore(string method, string route, string? perPage, JsonObject? body)
+    private (int, object) AnswerStore(string method, string route, string? perPage, string? page, JsonObject? body)
     {
         var segments = route.Split('/');
         int? id = segments is ["products", var s] && int.TryParse(s, out var parsed) ? parsed : null;
@@ -151,7 +151,10 @@ public sealed class WooCommerceStub : IAsyncDisposable
                     var count = perPage is null ? 10 : int.TryParse(perPage, out var n) ? n : 0;
                     if (count is < 1 or > MaxPerPage)
                         return Error(400, "rest_invalid_param", $"Invalid parameter(s): per_page must be between 1 and {MaxPerPage}.");
-                    return (200, _products.Values.Take(count).ToList());
+                    var number = page is null ? 1 : int.TryParse(page, out var p) ? p : 0;
+                    if (number < 1)
+                        return Error(400, "rest_invalid_param", "Invalid parameter(s): page must be at least 1.");
+                    return (200, _products.Values.Skip((number - 1) * count).Take(count).ToList());
                 case ("POST", "products"):
                     var created = Apply(new StubProduct(_nextId, "", "", "", null), body);
                     _products[_nextId++] = created;

@@ -45,16 +45,15 @@ public class IntegrationTests : IAsyncLifetime
         product.ExternalId = online.Id.ToString();
         await _app.UnitOfWork.SaveChangesAsync();
 
-        // InventoryService does not await the sync: wait until the store sees each change.
+        // InventoryService awaits the sync: the store has each change when the call returns.
         await inventory.AddStockAsync(product.Id, 5, InventoryTransactionType.Purchase, admin.Id);
-        await UntilAsync(() => StoreStock(online.Id) == 15);
+        Assert.Equal(15, StoreStock(online.Id));
         await inventory.ReduceStockAsync(product.Id, 3, InventoryTransactionType.Sale, admin.Id);
-        await UntilAsync(() => StoreStock(online.Id) == 12);
+        Assert.Equal(12, StoreStock(online.Id));
 
         _settings.AutoSyncStock = false;
         await _app.UnitOfWork.SaveChangesAsync();
         await inventory.ReduceStockAsync(product.Id, 2, InventoryTransactionType.Sale, admin.Id);
-        await Task.Delay(300);
 
         Assert.Equal(10, await _app.StockOfAsync(product.Id));
         Assert.Equal(12, StoreStock(online.Id));
@@ -64,15 +63,21 @@ public class IntegrationTests : IAsyncLifetime
     [Fact]
     public async Task Pulling_adds_new_store_products_and_updates_linked_ones()
     {
+        // A full first page: the products below come on the second.
+        for (var i = 1; i <= 100; i++) _store.AddProduct($"صنف {i}", $"ITEM-{i}", "1", 1);
         var linkedOnline = _store.AddProduct("أرز بسمتي", "RICE-5", "42.5", 30);
         var newOnline = _store.AddProduct("عدس", "LENTIL-1", "9.75", 12);
         var linked = await _app.AddProductAsync("أرز", 4, price: 40);
         linked.ExternalId = linkedOnline.Id.ToString();
+        var unmanagedOnline = _store.AddProduct("ملح", "SALT-1", "2", null);
+        var unmanaged = await _app.AddProductAsync("ملح", 6, price: 2);
+        unmanaged.ExternalId = unmanagedOnline.Id.ToString();
         await _app.UnitOfWork.SaveChangesAsync();
 
         var (pulled, updated) = await _app.Get<IIntegrationService>().PullProductsAsync();
 
-        Assert.Equal((1, 1), (pulled, updated));
+        Assert.Equal((101, 2), (pulled, updated));
+        Assert.Equal(6, await _app.StockOfAsync(unmanaged.Id));
         var stored = await _app.UnitOfWork.Repository<Product>().GetByIdAsync(linked.Id);
         Assert.Equal(("أرز بسمتي", 42.5m, 30m), (stored!.NameAr, stored.Price, stored.StockQuantity));
         var newId = newOnline.Id.ToString();
@@ -125,16 +130,6 @@ public class IntegrationTests : IAsyncLifetime
     }
 
     private decimal? StoreStock(int id) => _store.Products.Single(p => p.Id == id).StockQuantity;
-
-    private static async Task UntilAsync(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "the store did not see the change in time");
-            await Task.Delay(20);
-        }
-    }
 
     private static int FreePort()
     {

@@ -55,7 +55,7 @@ public class InventoryTests
         var admin = await app.AdminAsync();
         var flour = await app.AddProductAsync("طحين", 20);
         var sugar = await app.AddProductAsync("سكر", 10);
-        var cake = await app.AddProductAsync("كعكة", 5);
+        var cake = await app.AddProductAsync("كعكة", 0);
         cake.Type = ProductType.Manufactured;
         cake.Components.Add(new ProductComponent { MainProductId = cake.Id, ComponentProductId = flour.Id, Quantity = 2 });
         cake.Components.Add(new ProductComponent { MainProductId = cake.Id, ComponentProductId = sugar.Id, Quantity = 1 });
@@ -65,7 +65,7 @@ public class InventoryTests
 
         Assert.Equal(14, await app.StockOfAsync(flour.Id));
         Assert.Equal(7, await app.StockOfAsync(sugar.Id));
-        Assert.Equal(5, await app.StockOfAsync(cake.Id));
+        Assert.Equal(0, await app.StockOfAsync(cake.Id));
     }
 
     [Fact]

@@ -109,6 +109,13 @@ public class SaleTests
         Assert.Equal(10, await app.StockOfAsync(product.Id));
         Assert.Equal(0, (await app.UnitOfWork.Repository<Customer>().GetByIdAsync(customer.Id))!.CurrentDebt);
         await Assert.ThrowsAsync<Exception>(() => saleService.VoidSaleAsync(sale.Id, identity.CurrentUser.Id, "مرة ثانية"));
+        var returnAfterVoid = await Assert.ThrowsAsync<Exception>(() => saleService.ReturnSaleAsync(new SaleReturn
+        {
+            SaleId = sale.Id, ReturnNumber = "RET-2", ReturnDate = DateTime.UtcNow, TotalAmount = 10, UserId = identity.CurrentUser.Id,
+            Items = { new SaleReturnItem { SaleItemId = sale.Items.Single().Id, ProductId = product.Id, Quantity = 1, UnitPrice = 10 } }
+        }));
+        Assert.Equal("لا يمكن إرجاع فاتورة ملغاة", returnAfterVoid.Message);
+        Assert.Equal(10, await app.StockOfAsync(product.Id));
         var log = (await app.UnitOfWork.Repository<AuditLog>().GetAllAsync()).Single();
         Assert.Equal(("VoidSale", identity.CurrentUser.Id), (log.Action, log.UserId));
         Assert.Contains(sale.InvoiceNumber, log.NewValues);

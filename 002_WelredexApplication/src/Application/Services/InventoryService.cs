@@ -63,7 +63,7 @@ public class InventoryService
 
             // Integrations trigger
             var updatedProduct = await _unitOfWork.Repository<Product>().GetByIdAsync(targetProductId);
-            if (updatedProduct != null) _integrationService.UpdateStockAsync(updatedProduct);
+            if (updatedProduct != null) await _integrationService.UpdateStockAsync(updatedProduct);
         }
         finally
         {
@@ -85,7 +85,7 @@ public class InventoryService
                 var targetProduct = product.BaseProductId.HasValue 
                     ? await _unitOfWork.Repository<Product>().GetByIdAsync(product.BaseProductId.Value) 
                     : product;
-                if (targetProduct != null) _integrationService.UpdateStockAsync(targetProduct);
+                if (targetProduct != null) await _integrationService.UpdateStockAsync(targetProduct);
             }
         }
         finally
@@ -111,7 +111,7 @@ public class InventoryService
         }
 
         var allowNegativeSale = bool.Parse(await _settingsService.GetSettingAsync("AllowNegativeSale", "false"));
-        if (adjustmentQuantity > 0 && !allowNegativeSale && stockTarget.StockQuantity < adjustmentQuantity)
+        if (product.Type != ProductType.Manufactured && adjustmentQuantity > 0 && !allowNegativeSale && stockTarget.StockQuantity < adjustmentQuantity)
         {
             throw new Exception("الكمية المتوفرة غير كافية");
         }

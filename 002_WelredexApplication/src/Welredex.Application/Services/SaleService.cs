@@ -55,6 +55,7 @@ public class SaleService
     public async Task ReturnSaleAsync(SaleReturn saleReturn)
     {
         var sale = await GetSaleAsync(saleReturn.SaleId);
+        if (sale.IsVoided) throw new Exception("لا يمكن إرجاع فاتورة ملغاة");
 
         await _unitOfWork.InTransactionAsync(async () =>
         {
