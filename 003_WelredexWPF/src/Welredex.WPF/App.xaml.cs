@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
@@ -81,8 +82,8 @@ public partial class App : System.Windows.Application
             // 4. The running settings, the language and the scanner.
             var systemSettings = ServiceProvider.GetRequiredService<SystemSettings>();
             systemSettings.CurrencySymbol = await settings.GetSettingAsync("CurrencySymbol", "₪");
-            systemSettings.GlobalTaxPercentage = decimal.TryParse(await settings.GetSettingAsync("GlobalTaxPercentage", "16.0"), out var tax) ? tax : 0;
-            systemSettings.ExchangeRate = decimal.TryParse(await settings.GetSettingAsync("ExchangeRate", "1.0"), out var rate) ? rate : 1;
+            systemSettings.GlobalTaxPercentage = decimal.TryParse(await settings.GetSettingAsync("GlobalTaxPercentage", "16.0"), NumberStyles.Float, CultureInfo.InvariantCulture, out var tax) ? tax : 0;
+            systemSettings.ExchangeRate = decimal.TryParse(await settings.GetSettingAsync("ExchangeRate", "1.0"), NumberStyles.Float, CultureInfo.InvariantCulture, out var rate) ? rate : 1;
             systemSettings.ShowPrintPreview = bool.TryParse(await settings.GetSettingAsync("ShowPrintPreview", "false"), out var preview) && preview;
             systemSettings.AutoPrint = !bool.TryParse(await settings.GetSettingAsync("AutoPrint", "true"), out var autoPrint) || autoPrint;
             systemSettings.AutoOpenDrawer = !bool.TryParse(await settings.GetSettingAsync("AutoOpenDrawer", "true"), out var openDrawer) || openDrawer;

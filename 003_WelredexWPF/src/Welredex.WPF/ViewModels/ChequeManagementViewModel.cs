@@ -61,7 +61,14 @@ public class ChequeManagementViewModel : ViewModelBase
 
     public async Task LoadChequesAsync()
     {
-        var cheques = await _unitOfWork.Repository<Cheque>().GetAllAsync();
-        Cheques = new ObservableCollection<Cheque>(cheques.OrderBy(c => c.DueDate));
+        try
+        {
+            var cheques = await _unitOfWork.Repository<Cheque>().GetAllAsync();
+            Cheques = new ObservableCollection<Cheque>(cheques.OrderBy(c => c.DueDate));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"خطأ في تحميل الشيكات: {ex.Message}", "خطأ");
+        }
     }
 }

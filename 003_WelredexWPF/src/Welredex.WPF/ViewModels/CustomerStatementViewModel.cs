@@ -26,82 +26,89 @@ public class CustomerStatementViewModel : ViewModelBase
 
     private async Task LoadStatementAsync()
     {
-        // جلب جميع الفواتير مع التفاصيل
-        var allSales = await _unitOfWork.Repository<Sale>().GetWithIncludesAsync("Payments");
-        var customerSales = allSales
-            .Where(s => s.CustomerId == _customerId && !s.IsVoided)
-            .OrderBy(s => s.SaleDate)
-            .ToList();
-
-        // جلب دفعات التسوية اليدوية
-        var customerPayments = (await _unitOfWork.Repository<CustomerPayment>().FindAsync(p => p.CustomerId == _customerId))
-            .OrderBy(p => p.PaymentDate)
-            .ToList();
-
-        var entries = new List<StatementEntry>();
-
-        // ============================================
-        // إضافة الفواتير (مدين - تزيد رصيد العميل)
-        // ============================================
-        foreach (var sale in customerSales)
+        try
         {
-            // الفاتورة نفسها (مدين بالكامل)
-            entries.Add(new StatementEntry
-            {
-                Date = sale.SaleDate.ToLocalTime(),
-                Description = $"فاتورة مبيعات #{sale.InvoiceNumber}",
-                Debit = sale.FinalAmount,
-                Credit = 0,
-                Reference = sale.InvoiceNumber
-            });
+            // جلب جميع الفواتير مع التفاصيل
+            var allSales = await _unitOfWork.Repository<Sale>().GetWithIncludesAsync("Payments");
+            var customerSales = allSales
+                .Where(s => s.CustomerId == _customerId && !s.IsVoided)
+                .OrderBy(s => s.SaleDate)
+                .ToList();
 
-            // الدفعات النقدية داخل الفاتورة (نقل الدين إلى دائن)
-            decimal cashPaid = sale.Payments?
-                .Where(p => p.Method != PaymentMethod.OnCredit) // كل شيء ما عدا الآجل
-                .Sum(p => p.Amount) ?? 0;
+            // جلب دفعات التسوية اليدوية
+            var customerPayments = (await _unitOfWork.Repository<CustomerPayment>().FindAsync(p => p.CustomerId == _customerId))
+                .OrderBy(p => p.PaymentDate)
+                .ToList();
 
-            if (cashPaid > 0)
+            var entries = new List<StatementEntry>();
+
+            // ============================================
+            // إضافة الفواتير (مدين - تزيد رصيد العميل)
+            // ============================================
+            foreach (var sale in customerSales)
             {
+                // الفاتورة نفسها (مدين بالكامل)
                 entries.Add(new StatementEntry
                 {
                     Date = sale.SaleDate.ToLocalTime(),
-                    Description = $"دفعة نقدية (عند البيع) - فاتورة #{sale.InvoiceNumber}",
-                    Debit = 0,
-                    Credit = cashPaid,
+                    Description = $"فاتورة مبيعات #{sale.InvoiceNumber}",
+                    Debit = sale.FinalAmount,
+                    Credit = 0,
                     Reference = sale.InvoiceNumber
                 });
+
+                // الدفعات النقدية داخل الفاتورة (نقل الدين إلى دائن)
+                decimal cashPaid = sale.Payments?
+                    .Where(p => p.Method != PaymentMethod.OnCredit) // كل شيء ما عدا الآجل
+                    .Sum(p => p.Amount) ?? 0;
+
+                if (cashPaid > 0)
+                {
+                    entries.Add(new StatementEntry
+                    {
+                        Date = sale.SaleDate.ToLocalTime(),
+                        Description = $"دفعة نقدية (عند البيع) - فاتورة #{sale.InvoiceNumber}",
+                        Debit = 0,
+                        Credit = cashPaid,
+                        Reference = sale.InvoiceNumber
+                    });
+                }
             }
-        }
 
-        // ============================================
-        // إضافة دفعات التسوية اليدوية
-        // ============================================
-        foreach (var payment in customerPayments)
-        {
-            entries.Add(new StatementEntry
+            // ============================================
+            // إضافة دفعات التسوية اليدوية
+            // ============================================
+            foreach (var payment in customerPayments)
             {
-                Date = payment.PaymentDate.ToLocalTime(),
-                Description = string.IsNullOrWhiteSpace(payment.Notes) ? "دفعة تسوية دين" : payment.Notes,
-                Debit = 0,
-                Credit = payment.Amount,
-                Reference = payment.ReferenceNumber ?? "-"
-            });
+                entries.Add(new StatementEntry
+                {
+                    Date = payment.PaymentDate.ToLocalTime(),
+                    Description = string.IsNullOrWhiteSpace(payment.Notes) ? "دفعة تسوية دين" : payment.Notes,
+                    Debit = 0,
+                    Credit = payment.Amount,
+                    Reference = payment.ReferenceNumber ?? "-"
+                });
+            }
+
+            // ============================================
+            // ترتيب الكشف زمنياً وحساب الرصيد التراكمي
+            // ============================================
+            var sortedEntries = entries.OrderBy(e => e.Date).ToList();
+            decimal runningBalance = 0;
+
+            foreach (var entry in sortedEntries)
+            {
+                runningBalance += (entry.Debit - entry.Credit);
+                entry.Balance = runningBalance;
+            }
+
+            this.CurrentBalance = runningBalance;
+            this.Entries = new ObservableCollection<StatementEntry>(sortedEntries.OrderByDescending(e => e.Date));
         }
-
-        // ============================================
-        // ترتيب الكشف زمنياً وحساب الرصيد التراكمي
-        // ============================================
-        var sortedEntries = entries.OrderBy(e => e.Date).ToList();
-        decimal runningBalance = 0;
-
-        foreach (var entry in sortedEntries)
+        catch (Exception ex)
         {
-            runningBalance += (entry.Debit - entry.Credit);
-            entry.Balance = runningBalance;
+            System.Windows.MessageBox.Show($"خطأ في تحميل كشف الحساب: {ex.Message}", "خطأ");
         }
-
-        this.CurrentBalance = runningBalance;
-        this.Entries = new ObservableCollection<StatementEntry>(sortedEntries.OrderByDescending(e => e.Date));
     }
 }
 

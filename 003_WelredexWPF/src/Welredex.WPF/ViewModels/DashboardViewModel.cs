@@ -92,6 +92,7 @@ public class DashboardViewModel : ViewModelBase
         {
             if (e.PropertyName == nameof(SystemSettings.CurrencySymbol))
             {
+                OnPropertyChanged(nameof(CurrencySymbol));
                 _ = LoadStatsAsync();
             }
         };

@@ -48,9 +48,16 @@ public class ExpensesViewModel : ViewModelBase
 
     public async Task LoadExpensesAsync()
     {
-        var expenses = await _unitOfWork.Repository<Expense>().GetAllAsync();
-        Expenses = new ObservableCollection<Expense>(expenses.OrderByDescending(e => e.Date));
-        TotalExpenses = Expenses.Sum(e => e.Amount);
+        try
+        {
+            var expenses = await _unitOfWork.Repository<Expense>().GetAllAsync();
+            Expenses = new ObservableCollection<Expense>(expenses.OrderByDescending(e => e.Date));
+            TotalExpenses = Expenses.Sum(e => e.Amount);
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show($"خطأ في تحميل المصروفات: {ex.Message}", "خطأ");
+        }
     }
 
     private async Task AddExpense()
@@ -72,7 +79,15 @@ public class ExpensesViewModel : ViewModelBase
                 UserId = _identityService.CurrentUser?.Id
             };
 
-            await _expenseService.CreateExpenseAsync(expense, dialogVm.DeductFromDrawer);
+            try
+            {
+                await _expenseService.CreateExpenseAsync(expense, dialogVm.DeductFromDrawer);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"خطأ في حفظ المصروف: {ex.Message}", "خطأ");
+                return;
+            }
             await LoadExpensesAsync();
         }
     }

@@ -17,6 +17,7 @@ public class InventoryViewModel : ViewModelBase
     private readonly InventoryService _inventoryService;
     private readonly IUnitOfWork _unitOfWork;
     private readonly SystemSettings _systemSettings;
+    private readonly IdentityService _identityService;
 
     private ObservableCollection<Product> _products = new();
     public ObservableCollection<Product> Products
@@ -55,11 +56,12 @@ public class InventoryViewModel : ViewModelBase
 
     private List<Product> _allProducts = new();
 
-    public InventoryViewModel(InventoryService inventoryService, IUnitOfWork unitOfWork, SystemSettings systemSettings)
+    public InventoryViewModel(InventoryService inventoryService, IUnitOfWork unitOfWork, SystemSettings systemSettings, IdentityService identityService)
     {
         _inventoryService = inventoryService;
         _unitOfWork = unitOfWork;
         _systemSettings = systemSettings;
+        _identityService = identityService;
 
         AddStockCommand = new RelayCommand(async _ => await AdjustStock(true));
         RemoveStockCommand = new RelayCommand(async _ => await AdjustStock(false));
@@ -109,7 +111,7 @@ public class InventoryViewModel : ViewModelBase
 
         try
         {
-            var user = (await _unitOfWork.Repository<User>().GetAllAsync()).FirstOrDefault();
+            var user = _identityService.CurrentUser;
             if (user == null) throw new Exception("يجب وجود مستخدم في النظام");
 
             if (isAddition)

@@ -139,6 +139,7 @@ public class ProductsViewModel : ViewModelBase
                     try {
                         _unitOfWork.Repository<Product>().Remove(product);
                         await _unitOfWork.SaveChangesAsync();
+                        _systemSettings.NotifyProductsChanged(); // Refresh POS
                         await LoadProductsAsync();
                     }
                     catch(Exception ex) {

@@ -14,6 +14,7 @@ public class PurchaseDialogViewModel : ViewModelBase
 {
     private readonly IUnitOfWork _unitOfWork;
     private readonly PurchaseService _purchaseService;
+    private readonly IdentityService _identityService;
     private Supplier? _selectedSupplier;
     private decimal _paidAmount;
     private decimal _totalAmount;
@@ -67,10 +68,11 @@ public class PurchaseDialogViewModel : ViewModelBase
     public ICommand IncreaseQuantityCommand { get; }
     public ICommand DecreaseQuantityCommand { get; }
 
-    public PurchaseDialogViewModel(IUnitOfWork unitOfWork, PurchaseService purchaseService, SystemSettings systemSettings)
+    public PurchaseDialogViewModel(IUnitOfWork unitOfWork, PurchaseService purchaseService, SystemSettings systemSettings, IdentityService identityService)
     {
         _unitOfWork = unitOfWork;
         _purchaseService = purchaseService;
+        _identityService = identityService;
         _systemSettings = systemSettings;
         _systemSettings.PropertyChanged += (s, e) => 
         {
@@ -115,18 +117,24 @@ public class PurchaseDialogViewModel : ViewModelBase
 
     private async Task SearchProductsAsync()
     {
-        if (string.IsNullOrWhiteSpace(ProductSearchText) || ProductSearchText.Length < 2)
+        var searchText = ProductSearchText;
+        if (string.IsNullOrWhiteSpace(searchText) || searchText.Length < 2)
         {
             FoundProducts.Clear();
             OnPropertyChanged(nameof(HasFoundProducts));
             return;
         }
-        var products = await _unitOfWork.Repository<Product>().FindAsync(
-            p => p.NameAr.Contains(ProductSearchText) || (p.Barcode != null && p.Barcode.Contains(ProductSearchText))
-        );
-        FoundProducts.Clear();
-        foreach (var p in products.Take(10)) FoundProducts.Add(p);
-        OnPropertyChanged(nameof(HasFoundProducts));
+        try
+        {
+            var products = await _unitOfWork.Repository<Product>().FindAsync(
+                p => p.NameAr.Contains(searchText) || (p.Barcode != null && p.Barcode.Contains(searchText))
+            );
+            if (searchText != ProductSearchText) return; // A newer search has started: its results win.
+            FoundProducts.Clear();
+            foreach (var p in products.Take(10)) FoundProducts.Add(p);
+            OnPropertyChanged(nameof(HasFoundProducts));
+        }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Error searching products for purchase"); }
     }
 
     private void AddProduct(Product product)
@@ -155,15 +163,17 @@ public class PurchaseDialogViewModel : ViewModelBase
 
     private void CalculateTotal()
     {
+        // The paid amount follows the total until the user sets another.
+        var paidFollowsTotal = PaidAmount == 0 || PaidAmount == TotalAmount;
         TotalAmount = PurchaseItems.Sum(x => x.Total);
-        if (PaidAmount == 0) PaidAmount = TotalAmount;
+        if (paidFollowsTotal) PaidAmount = TotalAmount;
     }
 
     private async Task SavePurchaseAsync()
     {
         try
         {
-            var user = (await _unitOfWork.Repository<User>().GetAllAsync()).FirstOrDefault();
+            var user = _identityService.CurrentUser;
             if (user == null) throw new Exception("يجب وجود مستخدم محمل");
 
             decimal debtAmount = TotalAmount - PaidAmount;

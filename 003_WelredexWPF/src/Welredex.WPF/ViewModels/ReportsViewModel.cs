@@ -518,7 +518,7 @@ public class ReportsViewModel : ViewModelBase
             {
                 MonthlyPerformance.Add(new ChartPoint 
                 { 
-                    Label = date.ToString("MMMM", new System.Globalization.CultureInfo("ar-SA")), 
+                    Label = date.ToString("MMMM", new System.Globalization.CultureInfo("ar")), 
                     Value = (double)amount 
                 });
             });

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
@@ -151,13 +152,13 @@ public class SettingsViewModel : ViewModelBase
             CurrencySymbol = await _settingsService.GetSettingAsync("CurrencySymbol", "₪");
             BackupPath = await _settingsService.GetSettingAsync("BackupPath", "");
             SelectedLanguage = await _settingsService.GetSettingAsync("Language", "ar-SA");
-            GlobalTaxPercentage = decimal.Parse(await _settingsService.GetSettingAsync("GlobalTaxPercentage", "16.0"));
+            GlobalTaxPercentage = decimal.TryParse(await _settingsService.GetSettingAsync("GlobalTaxPercentage", "16.0"), NumberStyles.Float, CultureInfo.InvariantCulture, out var tax) ? tax : 16.0m;
             AllowNegativeSale = bool.Parse(await _settingsService.GetSettingAsync("AllowNegativeSale", "false"));
             AutoPrint = bool.Parse(await _settingsService.GetSettingAsync("AutoPrint", "true"));
             ShowPrintPreview = bool.Parse(await _settingsService.GetSettingAsync("ShowPrintPreview", "false"));
             AutoOpenDrawer = bool.Parse(await _settingsService.GetSettingAsync("AutoOpenDrawer", "true"));
             UsePostgres = bool.Parse(await _settingsService.GetSettingAsync("UsePostgres", "false"));
-            ExchangeRate = decimal.Parse(await _settingsService.GetSettingAsync("ExchangeRate", "1.0"));
+            ExchangeRate = decimal.TryParse(await _settingsService.GetSettingAsync("ExchangeRate", "1.0"), NumberStyles.Float, CultureInfo.InvariantCulture, out var rate) ? rate : 1.0m;
         }
         catch (Exception) { /* Use defaults */ }
     }
@@ -167,7 +168,7 @@ public class SettingsViewModel : ViewModelBase
         await _settingsService.SetSettingAsync("PrinterName", PrinterName);
         await _settingsService.SetSettingAsync("CurrencySymbol", CurrencySymbol);
         await _settingsService.SetSettingAsync("BackupPath", BackupPath);
-        await _settingsService.SetSettingAsync("GlobalTaxPercentage", GlobalTaxPercentage.ToString());
+        await _settingsService.SetSettingAsync("GlobalTaxPercentage", GlobalTaxPercentage.ToString(CultureInfo.InvariantCulture));
         await _settingsService.SetSettingAsync("AllowNegativeSale", AllowNegativeSale.ToString());
         await _settingsService.SetSettingAsync("AutoPrint", AutoPrint.ToString());
         await _settingsService.SetSettingAsync("ShowPrintPreview", ShowPrintPreview.ToString());
@@ -175,7 +176,7 @@ public class SettingsViewModel : ViewModelBase
         await _settingsService.SetSettingAsync("UsePostgres", UsePostgres.ToString());
         
         await _settingsService.SetSettingAsync("Language", SelectedLanguage);
-        await _settingsService.SetSettingAsync("ExchangeRate", ExchangeRate.ToString());
+        await _settingsService.SetSettingAsync("ExchangeRate", ExchangeRate.ToString(CultureInfo.InvariantCulture));
 
         // Update global state
         _localizationService.SetLanguage(SelectedLanguage);

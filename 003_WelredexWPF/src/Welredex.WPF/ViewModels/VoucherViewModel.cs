@@ -132,37 +132,44 @@ namespace Welredex.WPF.ViewModels
 
         private async Task LoadInitialData()
         {
-            var accounts = await _unitOfWork.Repository<Account>().GetAllAsync();
-            var customers = await _unitOfWork.Repository<Customer>().GetAllAsync();
-            var suppliers = await _unitOfWork.Repository<Supplier>().GetAllAsync();
-
-            // Execute on UI Thread
-            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            try
             {
-                MainAccounts.Clear();
-                ContraAccounts.Clear();
-                Customers.Clear();
-                Suppliers.Clear();
+                var accounts = await _unitOfWork.Repository<Account>().GetAllAsync();
+                var customers = await _unitOfWork.Repository<Customer>().GetAllAsync();
+                var suppliers = await _unitOfWork.Repository<Supplier>().GetAllAsync();
 
-                foreach (var account in accounts.Where(a => !a.IsGroup).OrderBy(a => a.Code))
+                // Execute on UI Thread
+                System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    if (account.Type == AccountType.Asset)
+                    MainAccounts.Clear();
+                    ContraAccounts.Clear();
+                    Customers.Clear();
+                    Suppliers.Clear();
+
+                    foreach (var account in accounts.Where(a => !a.IsGroup).OrderBy(a => a.Code))
                     {
-                        MainAccounts.Add(account);
+                        if (account.Type == AccountType.Asset)
+                        {
+                            MainAccounts.Add(account);
+                        }
+                        ContraAccounts.Add(account);
                     }
-                    ContraAccounts.Add(account);
-                }
 
-                foreach (var cust in customers.OrderBy(x => x.Name))
-                    Customers.Add(cust);
+                    foreach (var cust in customers.OrderBy(x => x.Name))
+                        Customers.Add(cust);
 
-                foreach (var supp in suppliers.OrderBy(x => x.Name))
-                    Suppliers.Add(supp);
+                    foreach (var supp in suppliers.OrderBy(x => x.Name))
+                        Suppliers.Add(supp);
 
-                SelectedMainAccount = MainAccounts.FirstOrDefault(a => a.Code == "1000");
-                VoucherNumber = $"VCH-{DateTime.Now.Ticks / 1000000}";
-                OnPropertyChanged(nameof(AmountText));
-            });
+                    SelectedMainAccount = MainAccounts.FirstOrDefault(a => a.Code == "1000");
+                    VoucherNumber = $"VCH-{DateTime.Now.Ticks / 1000000}";
+                    OnPropertyChanged(nameof(AmountText));
+                });
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"خطأ في تحميل البيانات: {ex.Message}", "خطأ");
+            }
         }
 
         private bool CanSave()

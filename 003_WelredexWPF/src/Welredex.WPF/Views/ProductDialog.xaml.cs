@@ -190,10 +190,17 @@ namespace Welredex.WPF.Views
 
         private async Task LoadInitialDataAsync()
         {
-            var settings = App.ServiceProvider.GetRequiredService<Welredex.Application.Services.SettingsService>();
-            CurrencySymbol = await settings.GetSettingAsync("CurrencySymbol", "₪");
-            await LoadCategoriesAsync();
-            await LoadBaseProductsAsync();
+            try
+            {
+                var settings = App.ServiceProvider.GetRequiredService<Welredex.Application.Services.SettingsService>();
+                CurrencySymbol = await settings.GetSettingAsync("CurrencySymbol", "₪");
+                await LoadCategoriesAsync();
+                await LoadBaseProductsAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("خطأ في تحميل بيانات المنتج: " + ex.Message, "خطأ");
+            }
         }
 
         private async Task LoadBaseProductsAsync()
@@ -237,7 +244,7 @@ namespace Welredex.WPF.Views
             {
                 if (InitialExpiryDate.HasValue)
                 {
-                    var batch = Product.Batches.FirstOrDefault();
+                    var batch = Product.Batches.OrderBy(b => b.ExpiryDate).FirstOrDefault();
                     if (batch == null)
                     {
                         batch = new ProductBatch

@@ -35,17 +35,24 @@ namespace Welredex.WPF.ViewModels
 
         public async Task LoadAccountsAsync()
         {
-            var list = await _unitOfWork.Repository<Account>().GetWithIncludesAsync("SubAccounts");
-            
-            // فقط الحسابات الرئيسية (الجذور)
-            var rootAccounts = list.Where(a => a.ParentAccountId == null).OrderBy(a => a.Code).ToList();
-            
-            foreach (var root in rootAccounts.Where(a => a.IsGroup))
+            try
             {
-                CalculateGroupBalance(root);
-            }
+                var list = await _unitOfWork.Repository<Account>().GetWithIncludesAsync("SubAccounts");
+                
+                // فقط الحسابات الرئيسية (الجذور)
+                var rootAccounts = list.Where(a => a.ParentAccountId == null).OrderBy(a => a.Code).ToList();
+                
+                foreach (var root in rootAccounts.Where(a => a.IsGroup))
+                {
+                    CalculateGroupBalance(root);
+                }
 
-            Accounts = new ObservableCollection<Account>(rootAccounts);
+                Accounts = new ObservableCollection<Account>(rootAccounts);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"خطأ في تحميل الحسابات: {ex.Message}", "خطأ");
+            }
         }
 
         private decimal CalculateGroupBalance(Account account)

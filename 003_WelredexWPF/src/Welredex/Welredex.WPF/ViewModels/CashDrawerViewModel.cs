@@ -65,10 +65,17 @@ namespace Welredex.WPF.ViewModels
         private async Task LoadActiveSessionAsync()
         {
             if (_identityService.CurrentUser == null) return;
-            ActiveSession = await _drawerService.GetActiveSessionAsync(_identityService.CurrentUser.Id);
-            if (ActiveSession != null)
+            try
             {
-                await RefreshTransactionsAsync();
+                ActiveSession = await _drawerService.GetActiveSessionAsync(_identityService.CurrentUser.Id);
+                if (ActiveSession != null)
+                {
+                    await RefreshTransactionsAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"خطأ في تحميل الوردية: {ex.Message}", "خطأ");
             }
         }
 

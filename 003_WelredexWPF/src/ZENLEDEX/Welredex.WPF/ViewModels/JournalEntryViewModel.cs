@@ -63,13 +63,20 @@ namespace Welredex.WPF.ViewModels
 
         private async Task LoadAccounts()
         {
-            var allAccounts = await _unitOfWork.Repository<Account>().GetAllAsync();
-            var accounts = allAccounts.Where(a => !a.IsGroup).OrderBy(a => a.Code).ToList();
-            App.Current.Dispatcher.Invoke(() =>
+            try
             {
-                Accounts.Clear();
-                foreach (var acc in accounts) Accounts.Add(acc);
-            });
+                var allAccounts = await _unitOfWork.Repository<Account>().GetAllAsync();
+                var accounts = allAccounts.Where(a => !a.IsGroup).OrderBy(a => a.Code).ToList();
+                App.Current.Dispatcher.Invoke(() =>
+                {
+                    Accounts.Clear();
+                    foreach (var acc in accounts) Accounts.Add(acc);
+                });
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"خطأ في تحميل الحسابات: {ex.Message}", "خطأ");
+            }
         }
 
         private void AddLine()
@@ -118,7 +125,9 @@ namespace Welredex.WPF.ViewModels
                     l.Credit
                 )).ToList();
 
-                await _accountingService.PostEntryAsync(Date, Description, "ManualJV", Guid.Empty, postLines);
+                // The entry has no reference field: the reference goes with its description.
+                var description = string.IsNullOrWhiteSpace(Reference) ? Description : $"{Description} - مرجع: {Reference}";
+                await _accountingService.PostEntryAsync(Date, description, "ManualJV", Guid.Empty, postLines);
                 
                 await _unitOfWork.SaveChangesAsync();
                 System.Windows.MessageBox.Show("تم حفظ القيد المحاسبي بنجاح", "نجاح");
@@ -130,6 +139,9 @@ namespace Welredex.WPF.ViewModels
                 Lines.Clear();
                 AddLine();
                 AddLine();
+                OnPropertyChanged(nameof(TotalDebit));
+                OnPropertyChanged(nameof(TotalCredit));
+                OnPropertyChanged(nameof(Difference));
             }
             catch (Exception ex)
             {

@@ -292,16 +292,20 @@ public class PosViewModel : ViewModelBase
         {
             if (LastSaleId.HasValue) 
             {
-                // Reload sale to get proper navigation properties
-                var sale = await _unitOfWork.Repository<Sale>().GetByIdAsync(LastSaleId.Value);
-                if (sale != null)
+                try
                 {
-                    var items = await _unitOfWork.Repository<SaleItem>().FindWithIncludesAsync(i => i.SaleId == sale.Id, "Product");
-                    var customer = sale.CustomerId.HasValue 
-                        ? await _unitOfWork.Repository<Customer>().GetByIdAsync(sale.CustomerId.Value) 
-                        : null;
-                    await _printService.PrintReceiptAsync(sale, items, customer?.Name);
+                    // Reload sale to get proper navigation properties
+                    var sale = await _unitOfWork.Repository<Sale>().GetByIdAsync(LastSaleId.Value);
+                    if (sale != null)
+                    {
+                        var items = await _unitOfWork.Repository<SaleItem>().FindWithIncludesAsync(i => i.SaleId == sale.Id, "Product");
+                        var customer = sale.CustomerId.HasValue 
+                            ? await _unitOfWork.Repository<Customer>().GetByIdAsync(sale.CustomerId.Value) 
+                            : null;
+                        await _printService.PrintReceiptAsync(sale, items, customer?.Name);
+                    }
                 }
+                catch (Exception ex) { MessageBox.Show("خطأ في الطباعة: " + ex.Message, "خطأ"); }
             }
             else 
             {
@@ -503,41 +507,48 @@ public class PosViewModel : ViewModelBase
 
     private async void AddByBarcode()
     {
-        if (string.IsNullOrWhiteSpace(SearchText)) 
+        var searchText = SearchText;
+        if (string.IsNullOrWhiteSpace(searchText)) 
         {
             FoundProducts.Clear();
             OnPropertyChanged(nameof(HasFoundProducts));
             return;
         }
 
-        // Exact match for barcode
-        var exactBarcodeMatch = (await _unitOfWork.Repository<Product>().FindAsync(p => p.Barcode == SearchText)).FirstOrDefault();
-        
-        if (exactBarcodeMatch != null)
+        try
         {
-            AddProductToCart(exactBarcodeMatch);
-            SearchText = string.Empty;
-            return;
-        }
+            // Exact match for barcode
+            var exactBarcodeMatch = (await _unitOfWork.Repository<Product>().FindAsync(p => p.Barcode == searchText)).FirstOrDefault();
+            if (searchText != SearchText) return; // A newer search has started: its results win.
 
-        // Fuzzy search for Arabic etc.
-        var matches = (await _unitOfWork.Repository<Product>().FindAsync(p => 
-            p.NameAr.Contains(SearchText) || (p.Barcode != null && p.Barcode.Contains(SearchText)))).ToList();
+            if (exactBarcodeMatch != null)
+            {
+                AddProductToCart(exactBarcodeMatch);
+                SearchText = string.Empty;
+                return;
+            }
 
-        if (!matches.Any())
-        {
-            FoundProducts.Clear();
-            OnPropertyChanged(nameof(HasFoundProducts));
+            // Fuzzy search for Arabic etc.
+            var matches = (await _unitOfWork.Repository<Product>().FindAsync(p => 
+                p.NameAr.Contains(searchText) || (p.Barcode != null && p.Barcode.Contains(searchText)))).ToList();
+            if (searchText != SearchText) return;
+
+            if (!matches.Any())
+            {
+                FoundProducts.Clear();
+                OnPropertyChanged(nameof(HasFoundProducts));
+            }
+            else
+            {
+                FoundProducts.Clear();
+                
+                foreach (var match in matches.Take(15)) FoundProducts.Add(match);
+                
+                OnPropertyChanged(nameof(HasFoundProducts));
+                // NOTE: We do NOT clear SearchText here to allow user to continue typing or select from list.
+            }
         }
-        else
-        {
-            FoundProducts.Clear();
-            
-            foreach (var match in matches.Take(15)) FoundProducts.Add(match);
-            
-            OnPropertyChanged(nameof(HasFoundProducts));
-            // NOTE: We do NOT clear SearchText here to allow user to continue typing or select from list.
-        }
+        catch (Exception ex) { Serilog.Log.Error(ex, "Error searching products in POS"); }
     }
 
     private void AddProductToCart(Product product)
@@ -577,7 +588,7 @@ public class PosViewModel : ViewModelBase
                 Price = price,
                 CostPrice = product.CostPrice,
                 Quantity = quantity,
-                TaxPercentage = 0, // Start at 0, user must configure in Settings
+                TaxPercentage = _systemSettings.GlobalTaxPercentage,
                 DiscountPercentage = 0,
                 IsWeightProduct = product.Type == Domain.Enums.ProductType.Weight
             };
@@ -693,8 +704,13 @@ public class PosViewModel : ViewModelBase
 
             if (_systemSettings.AutoPrint)
             {
-                var items = await _unitOfWork.Repository<SaleItem>().FindWithIncludesAsync(i => i.SaleId == sale.Id, "Product");
-                await _printService.PrintReceiptAsync(sale, items, cart.SelectedCustomer?.Name);
+                // The sale is stored: a failed print must not keep the cart for a second sale.
+                try
+                {
+                    var items = await _unitOfWork.Repository<SaleItem>().FindWithIncludesAsync(i => i.SaleId == sale.Id, "Product");
+                    await _printService.PrintReceiptAsync(sale, items, cart.SelectedCustomer?.Name);
+                }
+                catch (Exception ex) { MessageBox.Show("تم حفظ البيع ولكن تعذرت الطباعة: " + ex.Message, "خطأ"); }
             }
             
             // With several carts open, remove the completed cart
