@@ -180,7 +180,7 @@ public class PurchaseDialogViewModel : ViewModelBase
 
             var purchase = new Purchase
             {
-                ReferenceNumber = $"PUR-{DateTime.Now:yyyyMMddHHmm}",
+                ReferenceNumber = $"PUR-{DateTime.Now:yyyyMMddHHmmss}",
                 PurchaseDate = DateTime.Now,
                 SupplierId = SelectedSupplier!.Id,
                 UserId = user.Id,

@@ -547,10 +547,11 @@ public class ReportsViewModel : ViewModelBase
                     ReportType.SuppliersBalance => SupplierBalances.Select(s => new { s.SupplierName, s.Phone, s.TotalPurchases, s.TotalPaid, s.Balance }),
                     ReportType.Shifts => Shifts.Select(sh => new { UserName = sh.User?.FullName, StartTime = sh.StartTime.ToString("yyyy/MM/dd HH:mm"), EndTime = sh.EndTime?.ToString("yyyy/MM/dd HH:mm"), sh.OpeningBalance, sh.ActualCash, sh.Difference }),
                     ReportType.TrialBalance => TrialBalanceItems.Select(t => new { t.Code, t.AccountName, t.Debit, t.Credit, t.Balance }),
+                    ReportType.DebtAging => DebtAging.Select(d => new { d.CustomerName, d.Phone, d.Days0To30, d.Days31To60, d.Days61To90, d.Over90Days, d.TotalDebt }),
                     _ => null
                 };
 
-                if (dataToExport == null) return;
+                if (dataToExport == null) { MessageBox.Show("لا يمكن تصدير هذا التقرير", "تنبيه"); return; }
 
                 var objectList = ((System.Collections.IEnumerable)dataToExport).Cast<object>().ToList();
                 await _exportService.ExportToExcelAsync(objectList, dialog.FileName, SelectedReportType.ToString());

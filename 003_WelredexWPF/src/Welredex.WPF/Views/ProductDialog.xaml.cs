@@ -80,7 +80,7 @@ namespace Welredex.WPF.Views
             _systemSettings = App.ServiceProvider.GetRequiredService<Welredex.WPF.Services.SystemSettings>();
             
             // Auto-free product if service
-            Product.PropertyChanged += (s, e) => 
+            PropertyChangedEventHandler productChanged = (s, e) => 
             {
                 if (e.PropertyName == nameof(Product.Type))
                 {
@@ -90,6 +90,8 @@ namespace Welredex.WPF.Views
                     OnPropertyChanged(nameof(ComponentsVisibility));
                 }
             };
+            Product.PropertyChanged += productChanged;
+            this.Closed += (s, e) => Product.PropertyChanged -= productChanged;
 
             _barcodeScanner.BarcodeScanned += HandleBarcodeScanned;
             
