@@ -76,25 +76,36 @@ public class ImportExportTests
     public async Task Legacy_products_are_imported_from_a_sqlite_file_and_a_missing_file_is_refused()
     {
         await using var app = await TestApp.StartAsync();
-        var legacy = Path.Combine(app.Folder, "legacy.db");
-        using (var connection = new SqliteConnection($"Data Source={legacy};Pooling=False"))
+        string LegacyFile(string name, string sql)
         {
+            var path = Path.Combine(app.Folder, name);
+            using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
             connection.Open();
             var command = connection.CreateCommand();
-            command.CommandText = """
-                CREATE TABLE Products (NameAr TEXT, Barcode TEXT, Price REAL, CostPrice REAL, StockQuantity REAL);
-                INSERT INTO Products VALUES ('زيت', '999', 20.5, 15, 8), ('ملح', NULL, 2, NULL, 40);
-                """;
+            command.CommandText = sql;
             command.ExecuteNonQuery();
+            return path;
         }
+        var legacy = LegacyFile("legacy.db", """
+            CREATE TABLE Products (NameAr TEXT, Barcode TEXT, Price REAL, CostPrice REAL, StockQuantity REAL);
+            INSERT INTO Products VALUES ('زيت', '999', 20.5, 15, 8), ('ملح', NULL, 2, NULL, 40);
+            """);
+        // Another layout: a Name beside NameAr, and no cost column.
+        var older = LegacyFile("older.db", """
+            CREATE TABLE Products (NameAr TEXT, Name TEXT, Barcode TEXT, Price REAL, StockQuantity REAL);
+            INSERT INTO Products VALUES (NULL, 'خل', 'V-1', 3, 12);
+            """);
         var importer = app.Get<ILegacyImportService>();
 
         Assert.False(await importer.ImportFromSQLiteAsync(Path.Combine(app.Folder, "missing.db")));
         Assert.True(await importer.ImportFromSQLiteAsync(legacy));
+        Assert.True(await importer.ImportFromSQLiteAsync(older));
 
         var oil = (await app.UnitOfWork.Repository<Product>().FindAsync(p => p.NameAr == "زيت")).Single();
         Assert.Equal(("999", 20.5m, 15m, 8m), (oil.Barcode, oil.Price, oil.CostPrice, oil.StockQuantity));
         var salt = (await app.UnitOfWork.Repository<Product>().FindAsync(p => p.NameAr == "ملح")).Single();
-        Assert.Equal((0m, 40m), (salt.CostPrice, salt.StockQuantity));
+        Assert.Equal((8, 0m, 40m), (salt.Barcode!.Length, salt.CostPrice, salt.StockQuantity));
+        var vinegar = (await app.UnitOfWork.Repository<Product>().FindAsync(p => p.NameAr == "خل")).Single();
+        Assert.Equal(("V-1", 3m, 0m, 12m), (vinegar.Barcode, vinegar.Price, vinegar.CostPrice, vinegar.StockQuantity));
     }
 }

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Welredex.Domain.Entities;
 using Welredex.Domain.Enums;
@@ -42,6 +43,27 @@ public class PersistenceTests
         Assert.Single(await database.Repository<Category>().GetAllAsync());
         Assert.Equal(part.Id, (await database.Repository<ProductComponent>().FindAsync(c => c.MainProductId == kit.Id)).Single().ComponentProductId);
         Assert.Equal(5, (await database.Repository<Product>().GetByIdAsync(part.Id))!.StockQuantity);
+    }
+
+    [Fact]
+    public async Task A_database_made_by_the_older_migrations_gets_the_columns_they_add_at_start()
+    {
+        await using var app = await TestApp.StartAsync();
+        // As the migrations made it before the product pin and the sale item cost.
+        using (var scope = app.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<WelredexDbContext>().Database.ExecuteSqlRawAsync("""
+                ALTER TABLE Products DROP COLUMN IsPinned;
+                ALTER TABLE SaleItems DROP COLUMN CostPrice;
+                CREATE TABLE "__EFMigrationsHistory" ("MigrationId" TEXT NOT NULL PRIMARY KEY, "ProductVersion" TEXT NOT NULL);
+                INSERT INTO "__EFMigrationsHistory" VALUES ('20260101000000_InitialCreate', '10.0.0');
+                """);
+
+        await DbInitializer.InitializeAsync(app.Services);
+
+        var pen = await app.AddAsync(new Product { NameAr = "قلم", IsPinned = true });
+        Assert.Equal(pen.Id, (await app.UnitOfWork.Repository<Product>().FindAsync(p => p.IsPinned)).Single().Id);
+        await app.AddAsync(TestApp.SaleOf((await app.AdminAsync()).Id, pen, 1, paid: 0));
+        Assert.Single(await app.UnitOfWork.Repository<SaleItem>().GetAllAsync());
     }
 }
 

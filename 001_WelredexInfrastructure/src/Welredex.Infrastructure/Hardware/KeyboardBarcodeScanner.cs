@@ -34,7 +34,7 @@ namespace Welredex.Infrastructure.Hardware
                 }
                 else
                 {
-                    _buffer.Clear();
+                    lock (_buffer) _buffer.Clear();
                 }
                 return;
             }
@@ -46,7 +46,7 @@ namespace Welredex.Infrastructure.Hardware
             if (elapsed > MaxCharIntervalMs && _buffer.Length > 0)
             {
                 // Too slow for a scanner, so the pending characters are discarded
-                _buffer.Clear();
+                lock (_buffer) _buffer.Clear();
             }
 
             // Handle common number/letter keys from WPF Key enum string representation
@@ -69,7 +69,7 @@ namespace Welredex.Infrastructure.Hardware
             if (!string.IsNullOrEmpty(valueToAppend))
             {
                 _timeoutTimer.Stop();
-                _buffer.Append(valueToAppend);
+                lock (_buffer) _buffer.Append(valueToAppend);
                 _timeoutTimer.Start();
             }
         }
@@ -77,8 +77,9 @@ namespace Welredex.Infrastructure.Hardware
         private void ProcessBuffer()
         {
             _timeoutTimer.Stop();
-            var code = _buffer.ToString();
-            _buffer.Clear();
+            // The timer runs this on a pool thread while keys come on the UI thread.
+            string code;
+            lock (_buffer) { code = _buffer.ToString(); _buffer.Clear(); }
             if (code.Length > 2) // Minimum barcode length, as on Enter
             {
                 BarcodeScanned?.Invoke(code);

@@ -46,6 +46,9 @@ public static class DbInitializer
         var context = scope.ServiceProvider.GetRequiredService<WelredexDbContext>();
         var identityService = scope.ServiceProvider.GetRequiredService<IdentityService>();
         await context.Database.EnsureCreatedAsync();
+        // A database made by an earlier version's migrations gets those it lacks; one made from the model has none recorded.
+        if ((await context.Database.GetAppliedMigrationsAsync()).Any())
+            await context.Database.MigrateAsync();
 
         foreach (var (name, permissions) in SeedRoles)
         {

@@ -51,22 +51,31 @@ namespace Welredex.Infrastructure.Services
                 // The legacy DB schema is unknown - this is an attempt to map the most common columns
                 command.CommandText = "SELECT * FROM Products";
                 using var reader = await command.ExecuteReaderAsync();
+                // A column the legacy table lacks, or a NULL in it, reads as null, so the fallbacks apply.
+                var columns = Enumerable.Range(0, reader.FieldCount).Select(reader.GetName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                object? Value(string column) => columns.Contains(column) && reader[column] is not DBNull ? reader[column] : null;
                 while (await reader.ReadAsync())
                 {
                     var product = new Product
                     {
-                        NameAr = reader["NameAr"]?.ToString() ?? reader["Name"]?.ToString() ?? "Unknown",
-                        Barcode = reader["Barcode"]?.ToString() ?? Guid.NewGuid().ToString().Substring(0, 8),
-                        Price = Convert.ToDecimal(reader["Price"] is DBNull ? 0 : reader["Price"] ?? 0),
-                        CostPrice = Convert.ToDecimal(reader["CostPrice"] is DBNull ? 0 : reader["CostPrice"] ?? 0),
-                        StockQuantity = Convert.ToDecimal(reader["StockQuantity"] is DBNull ? 0 : reader["StockQuantity"] ?? 0)
+                        NameAr = Value("NameAr")?.ToString() ?? Value("Name")?.ToString() ?? "Unknown",
+                        Barcode = Value("Barcode")?.ToString() ?? Guid.NewGuid().ToString().Substring(0, 8),
+                        Price = Convert.ToDecimal(Value("Price") ?? 0),
+                        CostPrice = Convert.ToDecimal(Value("CostPrice") ?? 0),
+                        StockQuantity = Convert.ToDecimal(Value("StockQuantity") ?? 0)
                     };
                     await _unitOfWork.Repository<Product>().AddAsync(product);
                 }
                 await _unitOfWork.SaveChangesAsync();
                 return true;
             }
-            catch (Exception) { return false; }
+            catch (Exception ex)
+            {
+                // What was added before the failure is let go, so that no later save stores half an import.
+                Serilog.Log.Error(ex, "Legacy import from {FilePath} failed", filePath);
+                await _unitOfWork.DiscardChangesAsync();
+                return false;
+            }
         }
 
         public Task<bool> ImportFromExcelAsync(string filePath)
@@ -131,12 +140,15 @@ namespace Welredex.Infrastructure.Services
 
             foreach (var p in items)
             {
-                var line = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"\"{p.Barcode}\",\"{p.NameAr}\",\"{p.NameEn}\",{p.Price},{p.CostPrice},{p.StockQuantity},{p.MinimumStockLevel},\"{p.CategoryId}\",{(p.IsPinned ? 1 : 0)}");
+                var line = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"\"{Quote(p.Barcode)}\",\"{Quote(p.NameAr)}\",\"{Quote(p.NameEn)}\",{p.Price},{p.CostPrice},{p.StockQuantity},{p.MinimumStockLevel},\"{p.CategoryId}\",{(p.IsPinned ? 1 : 0)}");
                 lines.Add(line);
             }
 
             await File.WriteAllLinesAsync(filePath, lines, Encoding.UTF8);
         }
+
+        // A quote inside a quoted CSV field is written twice.
+        private static string? Quote(string? text) => text?.Replace("\"", "\"\"");
 
         public async Task<IEnumerable<Product>> ImportAsync(string filePath)
         {
@@ -289,7 +301,12 @@ namespace Welredex.Infrastructure.Services
             for (int i = 0; i < line.Length; i++)
             {
                 char c = line[i];
-                if (c == '"')
+                if (c == '"' && inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+                {
+                    current.Append(c);
+                    i++;
+                }
+                else if (c == '"')
                 {
                     inQuotes = !inQuotes;
                 }
