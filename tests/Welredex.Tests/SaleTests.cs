@@ -95,11 +95,12 @@ public class SaleTests
         var sale = TestApp.SaleOf(identity.CurrentUser!.Id, product, 4, paid: 10, customer);
         var saleService = app.Get<SaleService>();
         await saleService.ProcessSaleAsync(sale);
-        await saleService.ReturnSaleAsync(new SaleReturn
+        SaleReturn ReturnOfOne(string number) => new()
         {
-            SaleId = sale.Id, ReturnNumber = "RET-1", ReturnDate = DateTime.UtcNow, TotalAmount = 10, UserId = identity.CurrentUser.Id,
+            SaleId = sale.Id, ReturnNumber = number, ReturnDate = DateTime.UtcNow, TotalAmount = 10, UserId = identity.CurrentUser.Id,
             Items = { new SaleReturnItem { SaleItemId = sale.Items.Single().Id, ProductId = product.Id, Quantity = 1, UnitPrice = 10 } }
-        });
+        };
+        await saleService.ReturnSaleAsync(ReturnOfOne("RET-1"));
 
         await saleService.VoidSaleAsync(sale.Id, identity.CurrentUser.Id, "خطأ");
         var invoice = (await app.UnitOfWork.Repository<Sale>().GetWithIncludesAsync("Items.Product")).Single(s => s.Id == sale.Id);
@@ -109,11 +110,7 @@ public class SaleTests
         Assert.Equal(10, await app.StockOfAsync(product.Id));
         Assert.Equal(0, (await app.UnitOfWork.Repository<Customer>().GetByIdAsync(customer.Id))!.CurrentDebt);
         await Assert.ThrowsAsync<Exception>(() => saleService.VoidSaleAsync(sale.Id, identity.CurrentUser.Id, "مرة ثانية"));
-        var returnAfterVoid = await Assert.ThrowsAsync<Exception>(() => saleService.ReturnSaleAsync(new SaleReturn
-        {
-            SaleId = sale.Id, ReturnNumber = "RET-2", ReturnDate = DateTime.UtcNow, TotalAmount = 10, UserId = identity.CurrentUser.Id,
-            Items = { new SaleReturnItem { SaleItemId = sale.Items.Single().Id, ProductId = product.Id, Quantity = 1, UnitPrice = 10 } }
-        }));
+        var returnAfterVoid = await Assert.ThrowsAsync<Exception>(() => saleService.ReturnSaleAsync(ReturnOfOne("RET-2")));
         Assert.Equal("لا يمكن إرجاع فاتورة ملغاة", returnAfterVoid.Message);
         Assert.Equal(10, await app.StockOfAsync(product.Id));
         var log = (await app.UnitOfWork.Repository<AuditLog>().GetAllAsync()).Single();
