@@ -73,7 +73,7 @@ public sealed class TestApp : IAsyncDisposable
             Items = { new SaleItem { ProductId = product.Id, Quantity = quantity, UnitPrice = product.Price, CostPrice = product.CostPrice, Total = total } }
         };
         if (paid > 0) sale.Payments.Add(new Payment { Amount = paid, Method = PaymentMethod.Cash });
-        if (total > paid) sale.Payments.Add(new Payment { Amount = total - paid, Method = PaymentMethod.Debt });
+        if (total > paid) sale.Payments.Add(new Payment { Amount = total - paid, Method = PaymentMethod.OnCredit });
         return sale;
     }
 

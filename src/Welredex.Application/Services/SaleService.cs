@@ -100,7 +100,7 @@ public class SaleService
     // The debt part of a sale moves the customer's debt: +1 when sold, -1 when voided.
     private async Task AddCustomerDebtAsync(Sale sale, int sign)
     {
-        var debt = sale.Payments.Where(p => p.Method == PaymentMethod.Debt).Sum(p => p.Amount);
+        var debt = sale.Payments.Where(p => p.Method == PaymentMethod.OnCredit).Sum(p => p.Amount);
         if (debt <= 0 || !sale.CustomerId.HasValue) return;
         var customer = await _unitOfWork.Repository<Customer>().GetByIdAsync(sale.CustomerId.Value);
         if (customer != null) customer.CurrentDebt += sign * debt;

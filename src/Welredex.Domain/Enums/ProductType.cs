@@ -3,9 +3,8 @@ namespace Welredex.Domain.Enums;
 public enum ProductType
 {
     Standard,
-    /// <summary>Sold by weight or volume; Weight is the same value.</summary>
+    /// <summary>Sold by weight or volume.</summary>
     Weighted,
-    Weight = Weighted,
     Service,
     Manufactured,
     Bundle,

@@ -42,7 +42,7 @@ public class PrintService
             $"الخصم: {sale.DiscountAmount:N2} {symbol}",
             $"الضريبة: {sale.TaxAmount:N2} {symbol}",
             $"الإجمالي النهائي: {sale.FinalAmount:N2} {symbol}");
-        AddLines(document, sale.Payments.Select(p => $"{(p.Method == PaymentMethod.Debt ? "آجل" : "مدفوع")}: {p.Amount:N2} {symbol}").ToArray());
+        AddLines(document, sale.Payments.Select(p => $"{(p.Method == PaymentMethod.OnCredit ? "آجل" : "مدفوع")}: {p.Amount:N2} {symbol}").ToArray());
         AddLines(document, "شكراً لزيارتكم");
 
         await PrintAsync(document, $"فاتورة {sale.InvoiceNumber}");

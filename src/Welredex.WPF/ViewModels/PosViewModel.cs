@@ -554,14 +554,14 @@ public class PosViewModel : ViewModelBase
     private void AddProductToCart(Product product)
     {
         var existingItem = CurrentCart!.CartItems.FirstOrDefault(x => x.ProductId == product.Id);
-        if (existingItem != null && product.Type != Domain.Enums.ProductType.Weight)
+        if (existingItem != null && product.Type != Domain.Enums.ProductType.Weighted)
         {
             existingItem.Quantity++;
         }
         else
         {
             decimal quantity = 1;
-            if (product.Type == Domain.Enums.ProductType.Weight)
+            if (product.Type == Domain.Enums.ProductType.Weighted)
             {
                 var dialog = new Views.QuantityDialog(product.NameAr, 0) { Owner = System.Windows.Application.Current.MainWindow };
                 if (dialog.ShowDialog() == true) quantity = dialog.Quantity;
@@ -590,7 +590,7 @@ public class PosViewModel : ViewModelBase
                 Quantity = quantity,
                 TaxPercentage = _systemSettings.GlobalTaxPercentage,
                 DiscountPercentage = 0,
-                IsWeightProduct = product.Type == Domain.Enums.ProductType.Weight
+                IsWeightProduct = product.Type == Domain.Enums.ProductType.Weighted
             };
             CurrentCart!.CartItems.Add(newItem);
         }
@@ -689,7 +689,7 @@ public class PosViewModel : ViewModelBase
 
             if (debtAmount > 0)
             {
-                sale.Payments.Add(new Domain.Entities.Payment { Amount = debtAmount, Method = Domain.Entities.PaymentMethod.Debt });
+                sale.Payments.Add(new Domain.Entities.Payment { Amount = debtAmount, Method = Domain.Entities.PaymentMethod.OnCredit });
             }
 
             await _saleService.ProcessSaleAsync(sale);

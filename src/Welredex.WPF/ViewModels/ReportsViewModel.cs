@@ -283,7 +283,7 @@ public class ReportsViewModel : ViewModelBase
             .Sum(p => p.Amount);
 
         TotalCreditSales = activeSales.SelectMany(s => s.Payments ?? new List<Payment>())
-            .Where(p => p.Method == PaymentMethod.Credit)
+            .Where(p => p.Method == PaymentMethod.OnCredit)
             .Sum(p => p.Amount);
 
         TotalTax = activeSales.Sum(s => s.TaxAmount);
@@ -418,7 +418,7 @@ public class ReportsViewModel : ViewModelBase
             var customerSales = sales.Where(s => s.CustomerId == c.Id && !s.IsVoided).ToList();
             var totalPurchases = customerSales.Sum(s => s.FinalAmount);
             var totalPaid = customerSales.SelectMany(s => s.Payments ?? new List<Payment>())
-                            .Where(p => p.Method != PaymentMethod.Credit)
+                            .Where(p => p.Method != PaymentMethod.OnCredit)
                             .Sum(p => p.Amount);
             var balance = totalPurchases - totalPaid;
 
