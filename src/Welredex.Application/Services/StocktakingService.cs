@@ -18,7 +18,7 @@ public class StocktakingService
     // Start a new Audit
     public async Task<InventoryAudit> StartAuditAsync(string notes)
     {
-        // 1. Create Audit Record
+        // Create Audit Record
         var products = await _unitOfWork.Repository<Product>().GetAllAsync();
         
         var audit = new InventoryAudit
@@ -46,7 +46,7 @@ public class StocktakingService
     // Commit Audit (Apply Adjustments)
     public async Task CommitAuditAsync(Guid auditId, Guid userId)
     {
-        // 1. Fetch Audit
+        // Fetch Audit
         var audit = (await _unitOfWork.Repository<InventoryAudit>().GetWithIncludesAsync(new[] { "Items" }))
                         .FirstOrDefault(a => a.Id == auditId);
 

@@ -77,7 +77,7 @@ public class WhatsAppService : IWhatsAppService
             _unitOfWork.Repository<MarketingCampaign>().Update(campaign);
             await _unitOfWork.SaveChangesAsync();
 
-            // Throttling: Wait 30-60 seconds (Requirement: No ban)
+            // Throttling: Wait 30-60 seconds, so that the number is not banned
             await Task.Delay(TimeSpan.FromSeconds(random.Next(30, 61)));
         }
 

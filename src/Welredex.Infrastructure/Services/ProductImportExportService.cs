@@ -251,7 +251,7 @@ namespace Welredex.Infrastructure.Services
                 }
                 catch (Exception) { continue; }
             }
-            return await Task.FromResult(importedProducts);
+            return importedProducts;
         }
 
         private async Task<IEnumerable<Product>> ImportFromCsvAsync(string filePath)

@@ -67,8 +67,7 @@ public class CustomersViewModel : ViewModelBase
             filtered = filtered.Where(c => c.Name.Contains(SearchText, StringComparison.OrdinalIgnoreCase) ||
                                           (c.Phone != null && c.Phone.Contains(SearchText)));
 
-        var items = filtered.Select(c => {
-            var item = new CustomerDisplayItem
+        var items = filtered.Select(c => new CustomerDisplayItem
             {
                 Id = c.Id,
                 Name = c.Name,
@@ -83,9 +82,7 @@ public class CustomersViewModel : ViewModelBase
                                      .Sum(p => p.Amount) ?? 0) + 
                             (allPayments?.Where(p => p.CustomerId == c.Id).Sum(p => p.Amount) ?? 0),
                 Customer = c
-            };
-            return item;
-        }).ToList();
+            }).ToList();
 
         foreach (var item in items) item.Balance = item.TotalPurchases - item.TotalPaid;
         Customers = new ObservableCollection<CustomerDisplayItem>(items.OrderBy(c => c.Name));

@@ -104,8 +104,6 @@ public class DashboardViewModel : ViewModelBase
     {
         try
         {
-            _ = _systemSettings.CurrencySymbol;
-
             DateTime today = DateTime.Today;
             DateTime startUtc = today.ToUniversalTime();
             DateTime endUtc = startUtc.AddDays(1);

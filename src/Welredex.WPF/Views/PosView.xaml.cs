@@ -20,7 +20,6 @@ public partial class PosView : UserControl
         {
             if (this.DataContext is PosViewModel vm)
             {
-                // [HARDWARE SUPPORT]
                 // Barcode scanners typically send data followed by an "Enter" key.
                 // If the field is empty, we assume the intent is to complete the sale.
                 if (string.IsNullOrWhiteSpace(vm.SearchText))

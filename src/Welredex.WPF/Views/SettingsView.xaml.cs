@@ -15,8 +15,8 @@ namespace Welredex.WPF.Views
         {
             if (DataContext is SettingsViewModel vm)
             {
-                var success = await vm.ChangePassword(OldPasswordBox.Password, NewPasswordBox.Password);
-                if (success.Item1) // Boolean
+                var result = await vm.ChangePassword(OldPasswordBox.Password, NewPasswordBox.Password);
+                if (result.success)
                 {
                     OldPasswordBox.Password = string.Empty;
                     NewPasswordBox.Password = string.Empty;
